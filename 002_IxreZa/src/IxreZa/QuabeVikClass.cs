@@ -62,6 +62,20 @@ public partial class AppInfo_EffectObject
 
 #region Effect
 
+public enum Eff_ActionType : byte
+{
+    Shake = 0,
+    Electrical = 1,
+    Stop = 2,
+}
+
+public enum Eff_IntensityMode : byte
+{
+    Const = 0,
+    Fade = 1,
+    FadeInAndOut = 2,
+}
+
 [FlatBufferTable(BuildSerializer = true)]
 [FlatBufferMetadata(FlatBufferMetadataKind.FlatSharp, "fs_serializer", "0")]
 public partial class Eff_EffectObject

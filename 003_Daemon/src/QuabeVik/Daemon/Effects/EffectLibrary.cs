@@ -433,8 +433,8 @@ public static class EffectLibrary
         trackList = (src.TrackList ?? Enumerable.Empty<Eff_TrackObject>())
             .Select(t => new TrackObject
             {
-                action_type = t.ActionType,
-                intensity_mode = t.IntensityMode,
+                action_type = (ActionType)t.ActionType,
+                intensity_mode = (IntensityMode)t.IntensityMode,
                 once = t.Once,
                 stopName = t.StopName ?? string.Empty,
                 interval = t.Interval,

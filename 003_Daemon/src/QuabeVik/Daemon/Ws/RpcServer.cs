@@ -42,7 +42,7 @@ public class RpcServer : IDisposable
         _server = new WatsonWsServer("127.0.0.1", Port, ssl: false);
         _server.MessageReceived += OnMessageReceived;
         _server.ClientConnected += (_, e) => Console.WriteLine($"[WS] 客户端接入: {e.Client.IpPort}");
-        _server.ClientDisconnected += (_, e) =>
+        _server.ClientDisconnected += (sender, e) =>
         {
             _feedbackSubscribers.TryRemove(e.Client.Guid, out _);
             if (_registeredAppClients.TryRemove(e.Client.Guid, out var appId))
@@ -288,7 +288,7 @@ public class RpcServer : IDisposable
     private async Task<string> HandleBleScanAsync()
     {
         var devs = await _vest.ScanAsync(TimeSpan.FromSeconds(6));
-        var arr = new JArray(devs.Select(d => new JObject { ["name"] = d.name, ["mac"] = d.mac, ["connected"] = d.connected }));
+        var arr = new JArray(devs.Select(d => new JObject { ["name"] = d.Name, ["mac"] = d.Mac, ["connected"] = d.Connected }));
         return new JObject { ["devices"] = arr }.ToString(Formatting.None);
     }
 
