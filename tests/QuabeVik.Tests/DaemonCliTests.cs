@@ -120,6 +120,7 @@ public class DaemonCliTests
         finally
         {
             process.Kill();
+            process.WaitForExit();
         }
     }
 }

@@ -65,3 +65,91 @@ public sealed class Workspace : IDisposable
         }
     }
 }
+
+/// <summary>A WebSocket client speaking the daemon's frames: {"Method","ReqId","Body"} in, {"Method","Result"} out, base64 bodies.</summary>
+public sealed class RpcClient : IDisposable
+{
+    private readonly System.Net.WebSockets.ClientWebSocket _socket = new();
+    private int _reqId;
+
+    public static async Task<RpcClient> ConnectAsync()
+    {
+        var client = new RpcClient();
+        await client._socket.ConnectAsync(new Uri("ws://127.0.0.1:18233/v1/tact/"), CancellationToken.None);
+        return client;
+    }
+
+    public async Task<string> CallAsync(string method, string body = "")
+    {
+        var request = new Newtonsoft.Json.Linq.JObject
+        {
+            ["Method"] = method,
+            ["ReqId"] = (++_reqId).ToString(),
+            ["Body"] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(body)),
+        };
+        await _socket.SendAsync(System.Text.Encoding.UTF8.GetBytes(request.ToString()), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None);
+        return Decode((await ReceiveAsync()).Value<string>("Result"));
+    }
+
+    /// <summary>The next frame, or null when none comes within the timeout.</summary>
+    public async Task<Newtonsoft.Json.Linq.JObject> ReceiveAsync(int timeoutMs = 10000)
+    {
+        using var cts = new CancellationTokenSource(timeoutMs);
+        var buffer = new byte[1 << 16];
+        using var ms = new MemoryStream();
+        System.Net.WebSockets.WebSocketReceiveResult received;
+        do
+        {
+            received = await _socket.ReceiveAsync(buffer, cts.Token);
+            ms.Write(buffer, 0, received.Count);
+        } while (!received.EndOfMessage);
+        return Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
+    }
+
+    public static string Decode(string? base64) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64 ?? ""));
+
+    public void Dispose() => _socket.Dispose();
+}
+
+/// <summary>Serves fixed bytes over HTTP on a free loopback port, as the pack downloads come.</summary>
+public sealed class FileServer : IDisposable
+{
+    private readonly System.Net.HttpListener _listener = new();
+    private readonly Dictionary<string, byte[]> _files = new();
+    public string BaseUrl { get; }
+
+    public FileServer()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        BaseUrl = $"http://127.0.0.1:{port}/";
+        _listener.Prefixes.Add(BaseUrl);
+        _listener.Start();
+        _ = ServeAsync();
+    }
+
+    public string Add(string name, byte[] data)
+    {
+        _files["/" + name] = data;
+        return BaseUrl + name;
+    }
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            System.Net.HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch { return; }
+            if (_files.TryGetValue(context.Request.Url!.AbsolutePath, out var data))
+                await context.Response.OutputStream.WriteAsync(data);
+            else
+                context.Response.StatusCode = 404;
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}

@@ -300,7 +300,12 @@ public class RpcServer : IDisposable
             foreach (var dir in Directory.EnumerateDirectories(EffectLibrary.AppsRoot))
             {
                 var id = Path.GetFileName(dir);
-                var effs = new JArray(EffectLibrary.LoadApp(id).Select(e => new JObject { ["uuid"] = e.uuid, ["name"] = e.name }));
+                var effs = new JArray(EffectLibrary.LoadApp(id).Select(e => new JObject
+                {
+                    ["uuid"] = e.uuid,
+                    ["name"] = e.name,
+                    ["customized"] = EffectLibrary.IsEffectCustomized(id, e.uuid),
+                }));
                 apps.Add(new JObject
                 {
                     ["app_id"] = id,
