@@ -4,6 +4,7 @@ using QuabeVik.Daemon.Effects;
 
 // The daemon's library root, config folder and console are process-wide: tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(QuabeVik.Tests.TestApp))]
 
 namespace QuabeVik.Tests;
 
@@ -152,4 +153,10 @@ public sealed class FileServer : IDisposable
     }
 
     public void Dispose() => _listener.Close();
+}
+
+public static class TestApp
+{
+    public static Avalonia.AppBuilder BuildAvaloniaApp() =>
+        Avalonia.Headless.AvaloniaHeadlessPlatformExtensions.UseHeadless(Avalonia.AppBuilder.Configure<QuabeVik.Editor.App>(), new Avalonia.Headless.AvaloniaHeadlessPlatformOptions());
 }

@@ -43,16 +43,16 @@ public class EditorManager
 
     public EffectEdit_TrackObj AddShakeTrack()
     {
-        var t = new EffectEdit_TrackObj { Uuid = Guid.NewGuid().ToString(), ActionType = Eff_ActionType.shake,
-            IntensityMode = Eff_IntensityMode.constant, EditName = $"shake_{_shakeSeq++}",
+        var t = new EffectEdit_TrackObj { Uuid = Guid.NewGuid().ToString(), ActionType = Eff_ActionType.Shake,
+            IntensityMode = Eff_IntensityMode.Const, EditName = $"shake_{_shakeSeq++}",
             StartTime = 0, EndTime = 500, StartIntensity = 60, EndIntensity = 60 };
         Current.trackList[t.Uuid] = t; return t;
     }
 
     public EffectEdit_TrackObj AddElectricalTrack()
     {
-        var t = new EffectEdit_TrackObj { Uuid = Guid.NewGuid().ToString(), ActionType = Eff_ActionType.electrical,
-            IntensityMode = Eff_IntensityMode.constant, Once = true, EditName = $"electrical_{_elecSeq++}",
+        var t = new EffectEdit_TrackObj { Uuid = Guid.NewGuid().ToString(), ActionType = Eff_ActionType.Electrical,
+            IntensityMode = Eff_IntensityMode.Const, Once = true, EditName = $"electrical_{_elecSeq++}",
             StartTime = 0, EndTime = 500, StartIntensity = 60, EndIntensity = 60 };
         Current.trackList[t.Uuid] = t; return t;
     }
@@ -64,7 +64,7 @@ public class EditorManager
         c.Uuid = Guid.NewGuid().ToString();
         // A clone gets a fresh Uuid and the next sequence name, so it never collides with its
         // source in trackList.
-        c.EditName = c.ActionType == Eff_ActionType.electrical ? $"electrical_{_elecSeq++}" : $"shake_{_shakeSeq++}";
+        c.EditName = c.ActionType == Eff_ActionType.Electrical ? $"electrical_{_elecSeq++}" : $"shake_{_shakeSeq++}";
         Current.trackList[c.Uuid] = c; return c;
     }
 
@@ -134,7 +134,7 @@ public class EditorManager
             var tr = new EffectEdit_TrackObj { IntensityMode = t.IntensityMode, ActionType = t.ActionType, Once = t.Once,
                 Priority = t.Priority, StartTime = t.StartTime, EndTime = t.EndTime, StopName = t.StopName ?? "",
                 Interval = t.Interval,
-                EditName = !string.IsNullOrEmpty(t.EditName) ? t.EditName : $"{(t.ActionType != Eff_ActionType.electrical ? $"shake_{_shakeSeq++}" : $"electrical_{_elecSeq++}")}",
+                EditName = !string.IsNullOrEmpty(t.EditName) ? t.EditName : $"{(t.ActionType != Eff_ActionType.Electrical ? $"shake_{_shakeSeq++}" : $"electrical_{_elecSeq++}")}",
                 EndIntensity = t.EndIntensity, StartIntensity = t.StartIntensity, Uuid = Guid.NewGuid().ToString(),
                 index = new Dictionary<short, bool>() };
             foreach (var i in t.Index ?? new List<short>()) tr.index[i] = true;

@@ -215,7 +215,7 @@ public class TrackRow : ObservableObject
     }
 
     /// <summary>终止强度输入框仅在非瞬变模式显示。</summary>
-    public bool IsFadeVisible => Model.IntensityMode != Eff_IntensityMode.IMODE_Instant;
+    public bool IsFadeVisible => Model.IntensityMode != Eff_IntensityMode.Const;
 
     public string TimeRangeText => $"{Model.StartTime}–{Model.EndTime} ms";
 

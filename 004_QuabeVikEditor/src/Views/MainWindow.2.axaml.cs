@@ -16,7 +16,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using QuabeVik.Editor.Recording;
 using QuabeVik.Editor.ViewModels;
 
 namespace QuabeVik.Editor.Views;
@@ -48,29 +47,10 @@ public partial class MainWindow : Window
     internal Button GuidePrevButton = null!;
     internal Button GuideNextButton = null!;
 
-    protected override void OnOpened(EventArgs e)
-    {
-        base.OnOpened(e);
-        // The guide is configured only after the window opens. By then every control passed in has
-        // been registered by name and the name scope is complete, so the FindControl lookups
-        // resolve. Without a MainViewModel DataContext, no guide is set up.
-        if (DataContext is MainViewModel vm && GuideOpenButton != null)
-            GuideGate.Configure(vm, GuideOpenButton, this.FindControl<Canvas>("GuideCanvas")!,
-                this.FindControl<Border>("GuideBubble")!, this.FindControl<TextBlock>("GuideBubbleText")!,
-                this.FindControl<Border>("GuideHighlight")!, this.FindControl<Avalonia.Controls.Shapes.Path>("GuideMask")!,
-                this.FindControl<Panel>("GuideOverlay")!, this.FindControl<Button>("GuideSkipButton")!,
-                this.FindControl<Button>("GuidePrevButton")!, this.FindControl<Button>("GuideNextButton")!, this);
-    }
-
     /// <summary>
     /// The whole UI is built in code rather than markup, so the field assignments in
     /// InitializeComponent take the place of generated name lookups.
     /// </summary>
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
@@ -214,7 +194,7 @@ public partial class MainWindow : Window
         undoButton.Bind(InputElement.IsEnabledProperty, new Binding("CanUndo"));
 
         GuideOpenButton = Named(new Button { Classes = { "primary" }, Content = "载入" }, "GuideOpenButton");
-        GuideOpenButton.Bind(Button.CommandProperty, new Binding("LoadCommand"));
+        GuideOpenButton.Bind(Button.CommandProperty, new Binding("OpenCommand"));
 
         var saveButton = new Button { Classes = { "primary" }, Content = "保存" };
         saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
@@ -259,16 +239,16 @@ public partial class MainWindow : Window
         GuideFrontCells.Bind(ItemsControl.ItemsSourceProperty, new Binding("FrontCells"));
         Canvas.SetLeft(GuideFrontCells, 220);
         Canvas.SetTop(GuideFrontCells, 264.5);
-        GuideFrontCells.ItemsPanel = new FuncTemplate<Panel?>(BuildFrontCellsPanel);
-        GuideFrontCells.ItemTemplate = new FuncDataTemplate<ShakeCell>((_, _) => BuildFrontCellView());
+        GuideFrontCells.ItemsPanel = CreateCellGridPanel();
+        GuideFrontCells.ItemTemplate = CreateCellTemplate();
         canvas.Children.Add(GuideFrontCells);
 
-        GuideLeftElecButton = Named(CreateElectricalCellButton("LeftElectricalCell", -73), "GuideLeftElecButton");
+        GuideLeftElecButton = Named(CreateElectricalCellButton("LeftElec", -73), "GuideLeftElecButton");
         Canvas.SetLeft(GuideLeftElecButton, 140);
         Canvas.SetTop(GuideLeftElecButton, 310);
         canvas.Children.Add(GuideLeftElecButton);
 
-        var rightElecButton = CreateElectricalCellButton("RightElectricalCell", 73);
+        var rightElecButton = CreateElectricalCellButton("RightElec", 73);
         Canvas.SetLeft(rightElecButton, 392);
         Canvas.SetTop(rightElecButton, 310);
         canvas.Children.Add(rightElecButton);
@@ -282,8 +262,8 @@ public partial class MainWindow : Window
         backCells.Bind(ItemsControl.ItemsSourceProperty, new Binding("BackCells"));
         Canvas.SetLeft(backCells, 655);
         Canvas.SetTop(backCells, 241.5);
-        backCells.ItemsPanel = new FuncTemplate<Panel?>(BuildBackCellsPanel);
-        backCells.ItemTemplate = new FuncDataTemplate<ShakeCell>((_, _) => BuildBackCellView());
+        backCells.ItemsPanel = CreateCellGridPanel();
+        backCells.ItemTemplate = CreateCellTemplate();
         canvas.Children.Add(backCells);
 
         canvas.Children.Add(BuildInspector());
@@ -363,15 +343,15 @@ public partial class MainWindow : Window
             VerticalContentAlignment = VerticalAlignment.Center,
             Height = 40
         };
-        actionBox.Bind(TextBox.TextProperty, new Binding("SelectedTrack.ActionMode"));
+        actionBox.Bind(TextBox.TextProperty, new Binding("SelectedTrack.Kind"));
         details.Children.Add(actionBox);
 
         details.Children.Add(CreateCaption("title", "时间"));
         var timeGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), Margin = new Thickness(15, 0) };
-        var startField = CreateNumberField(0, "开始 (ms)", "SelectedTrack.StartMs", 50, null);
+        var startField = CreateNumberField(0, "开始 (ms)", "SelectedTrack.StartTime", 50, null);
         startField.Margin = new Thickness(0, 0, 5, 0);
         timeGrid.Children.Add(startField);
-        timeGrid.Children.Add(CreateNumberField(1, "结束 (ms)", "SelectedTrack.EndMs", 50, null));
+        timeGrid.Children.Add(CreateNumberField(1, "结束 (ms)", "SelectedTrack.EndTime", 50, null));
         details.Children.Add(timeGrid);
 
         var frequencySection = new StackPanel();
@@ -381,10 +361,10 @@ public partial class MainWindow : Window
         // The spinner is hidden, so frequency is changed by typing. The Increment of 10 applies
         // only to keyboard or wheel steps.
         var frequencyInput = new NumericUpDown { Minimum = 0, Increment = 10, FormatString = "0", ShowButtonSpinner = false };
-        frequencyInput.Bind(NumericUpDown.ValueProperty, new Binding("SelectedTrack.Frequency"));
+        frequencyInput.Bind(NumericUpDown.ValueProperty, new Binding("SelectedTrack.Interval"));
         // The "!" prefix negates the bound value, so frequency can only be edited while "单次"
         // (once) is unchecked.
-        frequencyInput.Bind(InputElement.IsEnabledProperty, new Binding("!SelectedTrack.IsOnce"));
+        frequencyInput.Bind(InputElement.IsEnabledProperty, new Binding("!SelectedTrack.Once"));
         frequencyGrid.Children.Add(frequencyInput);
         var onceCheck = new CheckBox
         {
@@ -394,7 +374,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(onceCheck, 1);
-        onceCheck.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTrack.IsOnce"));
+        onceCheck.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTrack.Once"));
         frequencyGrid.Children.Add(onceCheck);
         frequencySection.Children.Add(frequencyGrid);
         details.Children.Add(frequencySection);
@@ -426,7 +406,7 @@ public partial class MainWindow : Window
         var endIntensityField = CreateNumberField(1, "结束强度", "SelectedTrack.EndIntensity", 5, 100);
         // The end-intensity field is hidden whenever the selected track reports no end intensity,
         // so the start field then stands alone.
-        endIntensityField.Bind(Visual.IsVisibleProperty, new Binding("SelectedTrack.HasEndIntensity"));
+        endIntensityField.Bind(Visual.IsVisibleProperty, new Binding("SelectedTrack.IsFadeVisible"));
         intensityGrid.Children.Add(endIntensityField);
         details.Children.Add(intensityGrid);
 
@@ -472,11 +452,11 @@ public partial class MainWindow : Window
         toolbar.Children.Add(addElectricalButton);
 
         var copyButton = new Button { Classes = { "ghost" }, Content = "复制" };
-        copyButton.Bind(Button.CommandProperty, new Binding("CopyCommand"));
+        copyButton.Bind(Button.CommandProperty, new Binding("CloneSelectedCommand"));
         copyButton.Bind(InputElement.IsEnabledProperty, new Binding("HasSelection"));
 
         var deleteButton = new Button { Classes = { "ghost" }, Content = "删除" };
-        deleteButton.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
+        deleteButton.Bind(Button.CommandProperty, new Binding("DeleteSelectedCommand"));
         deleteButton.Bind(InputElement.IsEnabledProperty, new Binding("HasSelection"));
 
         GuidePlayButton = Named(new Button { Classes = { "primary" }, Content = "▶ Play" }, "GuidePlayButton");
@@ -522,10 +502,12 @@ public partial class MainWindow : Window
         // The ruler and lane grid both bind to TimelineWidth, so horizontal offsets in one match
         // positions in the other.
         ruler.Bind(Layoutable.WidthProperty, new Binding("TimelineWidth"));
+        // The tick list has no size of its own inside the ruler Canvas, so it must not clip its ticks.
         var ticks = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildTickPanel),
-            ItemTemplate = new FuncDataTemplate<TickMark>((_, _) => BuildTickView())
+            ClipToBounds = false,
+            ItemsPanel = CreateTimelinePanel(),
+            ItemTemplate = CreateTickTemplate()
         };
         ticks.Bind(ItemsControl.ItemsSourceProperty, new Binding("Ticks"));
         // An ItemsControl wraps each item in a ContentPresenter. Canvas.Left has to be set on that
@@ -551,7 +533,7 @@ public partial class MainWindow : Window
         {
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            ItemTemplate = new FuncDataTemplate<TrackRow>((_, _) => BuildTrackHeaderView())
+            ItemTemplate = CreateStripItemTemplate()
         };
         trackList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tracks"));
         trackList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedTrack"));
@@ -580,7 +562,7 @@ public partial class MainWindow : Window
 
         var lanes = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<TrackRow>((_, _) => BuildTrackLaneView())
+            ItemTemplate = CreateTimelineBarTemplate()
         };
         lanes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tracks"));
 
@@ -674,34 +656,5 @@ public partial class MainWindow : Window
 
         GuideOverlay.Children.Add(GuideCanvas);
         return GuideOverlay;
-    }
-
-    private void OnHeaderScroll(object? sender, ScrollChangedEventArgs e)
-    {
-        if (RulerScroll != null && HeaderScroll != null)
-            RulerScroll.Offset = new Avalonia.Vector(HeaderScroll.Offset.X, RulerScroll.Offset.Y);
-    }
-
-    private void OnLanesScroll(object? sender, ScrollChangedEventArgs e)
-    {
-        // Only the X offset is copied to the ruler. Its Y offset is kept because the ruler does
-        // not scroll vertically.
-        if (RulerScroll != null && LanesScroll != null)
-            RulerScroll.Offset = new Avalonia.Vector(LanesScroll.Offset.X, RulerScroll.Offset.Y);
-        // The header keeps its own X offset and takes only the lanes' Y offset.
-        if (sender is ScrollViewer sv && HeaderScroll != null)
-            HeaderScroll.Offset = new Avalonia.Vector(HeaderScroll.Offset.X, sv.Offset.Y);
-    }
-
-    private void OnExit(object? sender, RoutedEventArgs e)
-    {
-        // The exit runs on the UI dispatcher and is not awaited; the discard only marks it as
-        // fire-and-forget. After a 500 ms delay the process ends through Environment.Exit(0)
-        // rather than through a normal window close.
-        _ = Dispatcher.UIThread.InvokeAsync(async () =>
-        {
-            await Task.Delay(500);
-            Environment.Exit(0);
-        });
     }
 }

@@ -11,12 +11,6 @@ namespace QuabeVik.Editor.Views;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// Only selects how a pointer drag on a bar is applied: shift the whole bar, or move just its
-    /// left or right edge.
-    /// </summary>
-    private enum DragMode { Move, ResizeLeft, ResizeRight }
-
     /// <summary>条目模板：类型色块（震动/电刺激）+ 名称。</summary>
     private static IDataTemplate CreateStripItemTemplate() =>
         new FuncDataTemplate<TrackRow>((_, _) =>
