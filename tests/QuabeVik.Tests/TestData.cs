@@ -160,3 +160,80 @@ public static class TestApp
     public static Avalonia.AppBuilder BuildAvaloniaApp() =>
         Avalonia.Headless.AvaloniaHeadlessPlatformExtensions.UseHeadless(Avalonia.AppBuilder.Configure<QuabeVik.Editor.App>(), new Avalonia.Headless.AvaloniaHeadlessPlatformOptions());
 }
+
+/// <summary>The BlueZ-and-vest stand-in (stubs/bluez) in a scratch folder, for one test.</summary>
+public sealed class VestStandIn : IDisposable
+{
+    private static readonly string Script = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/bluez/vest-standin"));
+    public string Dir { get; } = Directory.CreateTempSubdirectory("quabevik-vest-").FullName;
+    public string Address { get; }
+    public string WritesLog => System.IO.Path.Combine(Dir, "writes.log");
+
+    public VestStandIn()
+    {
+        Run("start");
+        Address = File.ReadAllLines(System.IO.Path.Combine(Dir, "address"))[0];
+    }
+
+    public void Drop() => Run("drop");
+
+    private void Run(string verb)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash", [Script, verb, Dir]) { RedirectStandardOutput = true })!;
+        p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0) throw new InvalidOperationException($"vest-standin {verb} failed");
+    }
+
+    public void Dispose()
+    {
+        Run("stop");
+        Directory.Delete(Dir, recursive: true);
+    }
+}
+
+/// <summary>The daemon as its own process, as a user starts it, with its config and library in a workspace.</summary>
+public sealed class DaemonProcess : IDisposable
+{
+    private readonly System.Diagnostics.Process _process;
+    private readonly System.Text.StringBuilder _output = new();
+    public string Output { get { lock (_output) return _output.ToString(); } }
+    public StreamWriter Input => _process.StandardInput;
+
+    public DaemonProcess(Workspace ws, VestStandIn? vest, params string[] args)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo(System.IO.Path.ChangeExtension(typeof(QuabeVik.Daemon.Effects.EffectLibrary).Assembly.Location, null), args)
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardInput = true,
+        };
+        start.Environment["XDG_CONFIG_HOME"] = ws.Path("config");
+        start.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(ws.Path("share")).FullName;
+        if (vest != null) start.Environment["DBUS_SYSTEM_BUS_ADDRESS"] = vest.Address;
+        _process = System.Diagnostics.Process.Start(start)!;
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.BeginOutputReadLine();
+    }
+
+    public async Task WaitForOutputAsync(string text, int timeoutMs = 40000)
+    {
+        for (var waited = 0; !Output.Contains(text); waited += 100)
+        {
+            if (waited > timeoutMs) throw new TimeoutException($"no \"{text}\" in:\n{Output}");
+            await Task.Delay(100);
+        }
+    }
+
+    public int WaitForExit()
+    {
+        _process.WaitForExit(20000);
+        return _process.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) _process.Kill();
+        _process.WaitForExit();
+        _process.Dispose();
+    }
+}
