@@ -1,3 +1,4 @@
+using Avalonia;
 using System.IO.Compression;
 using IxreZa;
 using QuabeVik.Daemon.Effects;
@@ -155,10 +156,16 @@ public sealed class FileServer : IDisposable
     public void Dispose() => _listener.Close();
 }
 
+/// <summary>The player app's App (its resources and theme) hosts the headless windows of both GUIs.</summary>
 public static class TestApp
 {
-    public static Avalonia.AppBuilder BuildAvaloniaApp() =>
-        Avalonia.Headless.AvaloniaHeadlessPlatformExtensions.UseHeadless(Avalonia.AppBuilder.Configure<QuabeVik.Editor.App>(), new Avalonia.Headless.AvaloniaHeadlessPlatformOptions());
+    public static Avalonia.AppBuilder BuildAvaloniaApp()
+    {
+        Environment.SetEnvironmentVariable("QUABEVIK_API_HOST", "http://127.0.0.1:9/v1/"); // no player API unless a test serves one
+        // Skia draws the text, so the app's own fonts load as they do on a desktop.
+        var builder = Avalonia.AppBuilder.Configure<QuabeVik.App.App>().UseSkia().WithInterFont();
+        return Avalonia.Headless.AvaloniaHeadlessPlatformExtensions.UseHeadless(builder, new Avalonia.Headless.AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
 }
 
 /// <summary>The BlueZ-and-vest stand-in (stubs/bluez) in a scratch folder, for one test.</summary>

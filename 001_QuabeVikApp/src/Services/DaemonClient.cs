@@ -29,7 +29,7 @@ public class DaemonClient : IDisposable
         return await CallAsync(method, body, cts.Token).ConfigureAwait(false);
     }
 
-    public async Task<string?> CallAsync(string method, string body, CancellationToken ct = default)
+    public async Task<string?> CallAsync(string method, string body = "", CancellationToken ct = default)
     {
         // The caller's token also covers the wait for the lock, so a queued call can time out
         // before it sends anything.

@@ -24,8 +24,9 @@ namespace QuabeVik.App.Services
     public class GameApiService
     {
         // ---------------- 配置 ----------------
-        private const string ApiHost = "http://player.quabevik.example:8082/v1/";
-        private const string ModListBase = "https://raw.githubusercontent.com/example-org/HapticModList/refs/heads/main";
+        // 环境变量 QUABEVIK_API_HOST / QUABEVIK_MODLIST_BASE 可改指向其它服务器
+        private static readonly string ApiHost = Environment.GetEnvironmentVariable("QUABEVIK_API_HOST") ?? "http://player.quabevik.example:8082/v1/";
+        private static readonly string ModListBase = Environment.GetEnvironmentVariable("QUABEVIK_MODLIST_BASE") ?? "https://raw.githubusercontent.com/example-org/HapticModList/refs/heads/main";
 
         private static string ConfigDir => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "quabevik");

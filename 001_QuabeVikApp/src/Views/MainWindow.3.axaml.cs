@@ -17,11 +17,6 @@ namespace QuabeVik.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     // Card shown for each game in the games grid.
     internal static Control BuildGameCard()
     {
@@ -43,7 +38,7 @@ public partial class MainWindow : Window
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
             Padding = new Thickness(0)
         };
-        coverButton.Bind(Button.CommandProperty, WindowCommand("SelectModuleCommand"));
+        coverButton.Bind(Button.CommandProperty, WindowCommand("OpenAppCommand"));
         // An empty binding passes the card's game item itself as the command parameter.
         coverButton.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(coverButton);
@@ -70,13 +65,13 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // The placeholder shows only while Icon is null. The cover is added after it, so a loaded
+        // The placeholder shows only while Cover is null. The cover is added after it, so a loaded
         // icon paints over it.
-        placeholder.Bind(Visual.IsVisibleProperty, new Binding("Icon") { Converter = ObjectConverters.IsNull });
+        placeholder.Bind(Visual.IsVisibleProperty, new Binding("Cover") { Converter = ObjectConverters.IsNull });
         coverPanel.Children.Add(placeholder);
 
         var cover = new Image { Stretch = Stretch.UniformToFill };
-        cover.Bind(Image.SourceProperty, new Binding("Icon"));
+        cover.Bind(Image.SourceProperty, new Binding("Cover"));
         coverPanel.Children.Add(cover);
 
         // More button (installed games)
@@ -88,8 +83,8 @@ public partial class MainWindow : Window
             Content = FindAppResource("icon.more")
         };
         moreButton.Classes.Add("iconlist");
-        moreButton.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
-        moreButton.Bind(Button.CommandProperty, WindowCommand("SelectModuleCommand"));
+        moreButton.Bind(Visual.IsVisibleProperty, new Binding("IsInstalledBucket"));
+        moreButton.Bind(Button.CommandProperty, WindowCommand("OpenAppCommand"));
         moreButton.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(moreButton);
 
@@ -103,12 +98,12 @@ public partial class MainWindow : Window
         };
         deleteButton.Classes.Add("iconlist");
         // Delete and download sit in the same corner. Their visibility bindings are opposite on
-        // IsInstalled, so only one ever shows.
-        deleteButton.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
+        // IsInstalledBucket, so only one ever shows.
+        deleteButton.Bind(Visual.IsVisibleProperty, new Binding("IsInstalledBucket"));
         // Disabled while an install runs, so the item cannot be deleted or installed again
         // mid-install.
-        deleteButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsInstalling"));
-        deleteButton.Bind(Button.CommandProperty, WindowCommand("DeleteModuleCommand"));
+        deleteButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        deleteButton.Bind(Button.CommandProperty, WindowCommand("UninstallGameCommand"));
         deleteButton.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(deleteButton);
 
@@ -121,9 +116,9 @@ public partial class MainWindow : Window
             Content = FindAppResource("icon.download")
         };
         downloadButton.Classes.Add("iconlist");
-        downloadButton.Bind(Visual.IsVisibleProperty, new Binding("!IsInstalled"));
-        downloadButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsInstalling"));
-        downloadButton.Bind(Button.CommandProperty, WindowCommand("InstallModuleCommand"));
+        downloadButton.Bind(Visual.IsVisibleProperty, new Binding("!IsInstalledBucket"));
+        downloadButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        downloadButton.Bind(Button.CommandProperty, WindowCommand("InstallGameCommand"));
         downloadButton.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(downloadButton);
 
@@ -136,7 +131,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        installingBorder.Bind(Visual.IsVisibleProperty, new Binding("IsInstalling"));
+        installingBorder.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
         // Added last so the notice draws above the cover and buttons.
         grid.Children.Add(installingBorder);
 

@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using Avalonia.Controls.Templates;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using QuabeVik.App.I18n;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -21,11 +25,25 @@ public partial class MainWindow : Window
     /// </summary>
     private sealed record GuideStep(string ContentKey, Func<Control?> Target, Action<object?> Prepare);
 
-    /// <summary>
-    /// Loads the paired XAML markup into this window.
-    /// </summary>
-    private void InitializeComponent()
+    /// <summary>The game lists' card.</summary>
+    public static IDataTemplate GameCardTemplate { get; } = new FuncDataTemplate<GameCardItem>((_, _) => BuildGameCard());
+
+    /// <summary>The game's effect row (edit, revert, play).</summary>
+    public static IDataTemplate EffectRowTemplate { get; } = new FuncDataTemplate<EffectItem>((_, _) => (Control)XamlClosure_5.Build_8(null!));
+
+    /// <summary>The language ComboBox's item.</summary>
+    public static IDataTemplate LanguageItemTemplate { get; } = new FuncDataTemplate<LangOption>((_, _) => (Control)XamlClosure_5.Build_9(null!));
+
+    private partial class XamlClosure_5
     {
-        AvaloniaXamlLoader.Load(this);
+        /// <summary>A provider under which StaticResource in the templates finds the application's resources.</summary>
+        private static IServiceProvider CreateContext(IServiceProvider? provider) => new ApplicationResourceContext(provider);
+    }
+
+    private sealed class ApplicationResourceContext(IServiceProvider? parent) : IServiceProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public IEnumerable<object> Parents => Application.Current is { } app ? [app] : [];
+
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : parent?.GetService(serviceType);
     }
 }

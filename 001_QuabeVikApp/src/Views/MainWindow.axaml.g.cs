@@ -44,7 +44,7 @@ namespace QuabeVik.App.Views {
                                 [Grid.ColumnProperty] = 0,
                                 [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {
                                     Path = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.CompiledBindingPathBuilder()
-                                        .Property(ClrProperty("Display", typeof(string)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                                        .Property(ClrProperty("Name", typeof(string)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
                                 }.ProvideValue(context),
                             },
@@ -59,7 +59,7 @@ namespace QuabeVik.App.Views {
                                         .Ancestor(typeof(global::Avalonia.Controls.Window), 0)
                                         .Property((global::Avalonia.Data.Core.IPropertyInfo)global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                                         .TypeCast<global::QuabeVik.App.ViewModels.MainViewModel>()
-                                        .Property(ClrProperty("EditScriptCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                                        .Property(ClrProperty("EditEffectCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
                                 }.ProvideValue(context),
                                 [!Avalonia.Controls.Button.CommandParameterProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {}.ProvideValue(context),
@@ -72,7 +72,7 @@ namespace QuabeVik.App.Views {
                                 [Grid.ColumnProperty] = 2,
                                 [!Avalonia.Visual.IsVisibleProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {
                                     Path = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.CompiledBindingPathBuilder()
-                                        .Property(ClrProperty("HasScriptBackup", typeof(bool)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                                        .Property(ClrProperty("IsCustomized", typeof(bool)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
                                 }.ProvideValue(context),
                                 [!Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {
@@ -80,7 +80,7 @@ namespace QuabeVik.App.Views {
                                         .Ancestor(typeof(global::Avalonia.Controls.Window), 0)
                                         .Property((global::Avalonia.Data.Core.IPropertyInfo)global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                                         .TypeCast<global::QuabeVik.App.ViewModels.MainViewModel>()
-                                        .Property(ClrProperty("RevertScriptCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                                        .Property(ClrProperty("RevertEffectCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
                                 }.ProvideValue(context),
                                 [!Avalonia.Controls.Button.CommandParameterProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {}.ProvideValue(context),
@@ -95,7 +95,7 @@ namespace QuabeVik.App.Views {
                                         .Ancestor(typeof(global::Avalonia.Controls.Window), 0)
                                         .Property((global::Avalonia.Data.Core.IPropertyInfo)global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                                         .TypeCast<global::QuabeVik.App.ViewModels.MainViewModel>()
-                                        .Property(ClrProperty("SaveScriptCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                                        .Property(ClrProperty("PlayEffectCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
                                 }.ProvideValue(context),
                                 [!Avalonia.Controls.Button.CommandParameterProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {}.ProvideValue(context),
