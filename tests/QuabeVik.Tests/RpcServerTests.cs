@@ -33,10 +33,10 @@ public sealed class RpcServerTests : IAsyncLifetime
         return Task.CompletedTask;
     }
 
-    private static byte[] EffPack(params Eff_EffectObject[] effects) =>
+    internal static byte[] EffPack(params Eff_EffectObject[] effects) =>
         Zip(effects.ToDictionary(e => e.Uuid + ".eff", e => Bytes(e, Eff_EffectObject.Serializer)));
 
-    private static byte[] Zip(Dictionary<string, byte[]> files)
+    internal static byte[] Zip(Dictionary<string, byte[]> files)
     {
         var ms = new MemoryStream();
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, leaveOpen: true))
@@ -45,15 +45,15 @@ public sealed class RpcServerTests : IAsyncLifetime
         return ms.ToArray();
     }
 
-    private static string Md5(byte[] data) => Convert.ToHexString(MD5.HashData(data)).ToLowerInvariant();
+    internal static string Md5(byte[] data) => Convert.ToHexString(MD5.HashData(data)).ToLowerInvariant();
 
-    private static string ModPack(int version, params string[] modFiles)
+    internal static byte[] ModPack(int version, params string[] modFiles)
     {
         var info = new AppInfo_Game { Appid = "42", ModVersion = version, ModFiles = modFiles };
         var files = modFiles.Where(f => !f.StartsWith("..")).ToDictionary(f => "mod/" + f, f => new byte[] { 1 });
         files["app/readme.txt"] = [2];
         files["quabevik.info"] = Bytes(info, AppInfo_Game.Serializer);
-        return Convert.ToBase64String(Zip(files));
+        return Zip(files);
     }
 
     private const string ContentJson =
@@ -107,8 +107,8 @@ public sealed class RpcServerTests : IAsyncLifetime
         var game = Directory.CreateDirectory(_ws.Path("game", "inner")).Parent!.FullName;
         var outside = _ws.Path("outside.txt");
         File.WriteAllText(outside, "keep");
-        var v1 = files.Add("v1.pack", Convert.FromBase64String(ModPack(1, "plugins/old.dll")));
-        var v2 = files.Add("v2.pack", Convert.FromBase64String(ModPack(2, "plugins/new.dll", "../outside.txt")));
+        var v1 = files.Add("v1.pack", ModPack(1, "plugins/old.dll"));
+        var v2 = files.Add("v2.pack", ModPack(2, "plugins/new.dll", "../outside.txt"));
         string Body(string url) => new JObject { ["app_id"] = "42", ["url"] = url, ["game_path"] = game }.ToString();
 
         Assert.Equal("ok", await _client.CallAsync("install_mod_from_url", Body(v1)));

@@ -17,6 +17,7 @@ public sealed class Workspace : IDisposable
     public Workspace()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path("config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path("share")).FullName);
         EffectLibrary.SetAppsRoot(Root);
     }
 
@@ -138,6 +139,8 @@ public sealed class FileServer : IDisposable
         return BaseUrl + name;
     }
 
+    public void Clear() => _files.Clear();
+
     private async Task ServeAsync()
     {
         while (_listener.IsListening)
@@ -159,9 +162,13 @@ public sealed class FileServer : IDisposable
 /// <summary>The player app's App (its resources and theme) hosts the headless windows of both GUIs.</summary>
 public static class TestApp
 {
+    public static FileServer Api { get; } = new();
+
     public static Avalonia.AppBuilder BuildAvaloniaApp()
     {
-        Environment.SetEnvironmentVariable("QUABEVIK_API_HOST", "http://127.0.0.1:9/v1/"); // no player API unless a test serves one
+        // The app reads the player API's address once: tests serve what they need from Api.
+        Environment.SetEnvironmentVariable("QUABEVIK_API_HOST", Api.BaseUrl + "v1/");
+        Environment.SetEnvironmentVariable("QUABEVIK_MODLIST_BASE", Api.BaseUrl + "modlist");
         // Skia draws the text, so the app's own fonts load as they do on a desktop.
         var builder = Avalonia.AppBuilder.Configure<QuabeVik.App.App>().UseSkia().WithInterFont();
         return Avalonia.Headless.AvaloniaHeadlessPlatformExtensions.UseHeadless(builder, new Avalonia.Headless.AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
@@ -215,7 +222,7 @@ public sealed class DaemonProcess : IDisposable
             RedirectStandardInput = true,
         };
         start.Environment["XDG_CONFIG_HOME"] = ws.Path("config");
-        start.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(ws.Path("share")).FullName;
+        start.Environment["XDG_DATA_HOME"] = ws.Path("share");
         if (vest != null) start.Environment["DBUS_SYSTEM_BUS_ADDRESS"] = vest.Address;
         _process = System.Diagnostics.Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
