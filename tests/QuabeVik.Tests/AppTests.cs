@@ -32,11 +32,11 @@ public class AppTests
         return server;
     }
 
-    internal static async Task Eventually(Func<Task<bool>> condition)
+    internal static async Task Eventually(Func<Task<bool>> condition, int timeoutMs = 5000)
     {
         for (var i = 0; !await condition(); i++)
         {
-            if (i > 100) throw new TimeoutException();
+            if (i * 50 > timeoutMs) throw new TimeoutException();
             await Task.Delay(50);
         }
     }
