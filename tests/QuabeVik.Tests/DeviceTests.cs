@@ -78,8 +78,9 @@ public class DeviceTests
 
         Assert.Equal((0.8, 0.8, 0.0), (preview.FrontDots[0].Level, preview.BackDots[5].Level, preview.FrontDots[1].Level));
         Assert.Equal((0.0, 0.6), (preview.ElectricalFront, preview.ElectricalBack));
+        await Task.Delay(300);
         var fading = preview.FrontDots[19].Level;
-        Assert.InRange(fading, 0.5, 0.999);
+        Assert.InRange(fading, 0.5, 0.99);
         await Task.Delay(300);
         Assert.True(preview.FrontDots[19].Level < fading);
         window.Close();
@@ -111,6 +112,7 @@ public class DeviceTests
     {
         using var ws = new Workspace();
         using var server = StartDaemon();
+        GamesTests.Serve(GamesTests.Game(1, "Sky Arena"));
         var editor = ws.Path("editor.sh");
         File.WriteAllText(editor, $"#!/bin/sh\necho \"$@\" > {ws.Path("editor-args")}\n");
         File.SetUnixFileMode(editor, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
@@ -128,7 +130,10 @@ public class DeviceTests
             Next();
             Next(); // the electrical slider is on the settings page
             Assert.True(vm.IsSettingsPage);
-            Next(); // the search box; with no game to open, the launch-mode step is skipped and the guide ends
+            Next(); // the search box
+            Next(); // the launch modes, on the first game's detail page
+            Assert.True(vm.IsDetailPage);
+            Assert.True(window.FindControl<ComboBox>("GuideLaunchModeOption")!.IsEffectivelyVisible);
             Next();
             Assert.False(overlay.IsVisible);
             Assert.True(new MainViewModel().GuideSeen);
