@@ -86,13 +86,13 @@ public partial class MainViewModel : ObservableObject
     public ObservableCollection<EffectItem> Effects { get; } = new();
 
     [ObservableProperty] private string _searchText = string.Empty;
-    [ObservableProperty] private string? _gamesNotice;
+    /// <summary>The player API could not be reached: the games come from the cached list.</summary>
+    [ObservableProperty] private bool _usingCachedGames;
     [ObservableProperty] private GameCardItem? _selectedGame;
 
     public async Task LoadGamesAsync()
     {
-        var (games, usingFallback) = await GameApi.GetGamesAsync();
-        GamesNotice = usingFallback ? L["games_offline"] : null;
+        (var games, UsingCachedGames) = await GameApi.GetGamesAsync();
         var settings = ReadSettings();
         _allGames = games.Select(g => NewCard(g, settings)).ToList();
         await RefreshLibraryAsync();
