@@ -113,41 +113,31 @@ public class DeviceTests
         using var ws = new Workspace();
         using var server = StartDaemon();
         GamesTests.Serve(GamesTests.Game(1, "Sky Arena"));
-        var editor = ws.Path("editor.sh");
-        File.WriteAllText(editor, $"#!/bin/sh\necho \"$@\" > {ws.Path("editor-args")}\n");
-        File.SetUnixFileMode(editor, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        Environment.SetEnvironmentVariable("QUABEVIK_EDITOR_PATH", editor);
-        try
-        {
-            var (window, vm) = await OpenAsync();
-            var overlay = window.FindControl<Grid>("GuideOverlay")!;
-            var next = window.FindControl<Button>("GuideNextButton")!;
-            void Next() => next.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var editorArgs = ws.FakeEditor();
+        var (window, vm) = await OpenAsync();
+        var overlay = window.FindControl<Grid>("GuideOverlay")!;
+        var next = window.FindControl<Button>("GuideNextButton")!;
+        void Next() => next.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 
-            Assert.True(overlay.IsVisible);
-            Next(); // the operate button is on the device page
-            Assert.True(vm.IsDevicePage);
-            Next();
-            Next(); // the electrical slider is on the settings page
-            Assert.True(vm.IsSettingsPage);
-            Next(); // the search box
-            Next(); // the launch modes, on the first game's detail page
-            Assert.True(vm.IsDetailPage);
-            Assert.True(window.FindControl<ComboBox>("GuideLaunchModeOption")!.IsEffectivelyVisible);
-            Next();
-            Assert.False(overlay.IsVisible);
-            Assert.True(new MainViewModel().GuideSeen);
-            Assert.False(File.Exists(ws.Path("editor-args")));
+        Assert.True(overlay.IsVisible);
+        Next(); // the operate button is on the device page
+        Assert.True(vm.IsDevicePage);
+        Next();
+        Next(); // the electrical slider is on the settings page
+        Assert.True(vm.IsSettingsPage);
+        Next(); // the search box
+        Next(); // the launch modes, on the first game's detail page
+        Assert.True(vm.IsDetailPage);
+        Assert.True(window.FindControl<ComboBox>("GuideLaunchModeOption")!.IsEffectivelyVisible);
+        Next();
+        Assert.False(overlay.IsVisible);
+        Assert.True(new MainViewModel().GuideSeen);
+        Assert.False(File.Exists(editorArgs));
 
-            vm.ReplayGuideCommand.Execute(null);
-            Assert.True(overlay.IsVisible);
-            window.FindControl<Button>("GuideSkipButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-            await Until(() => File.Exists(ws.Path("editor-args")));
-            Assert.Equal("--guide", File.ReadAllText(ws.Path("editor-args")).Trim());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("QUABEVIK_EDITOR_PATH", null);
-        }
+        vm.ReplayGuideCommand.Execute(null);
+        Assert.True(overlay.IsVisible);
+        window.FindControl<Button>("GuideSkipButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Until(() => File.Exists(editorArgs));
+        Assert.Equal("--guide", File.ReadAllText(editorArgs).Trim());
     }
 }

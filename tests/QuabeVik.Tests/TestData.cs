@@ -23,7 +23,21 @@ public sealed class Workspace : IDisposable
 
     public string Path(params string[] parts) => System.IO.Path.Combine([Root, .. parts]);
 
-    public void Dispose() => Directory.Delete(Root, recursive: true);
+    /// <summary>Names, as QUABEVIK_EDITOR_PATH, an editor that only writes its arguments to the returned file.</summary>
+    public string FakeEditor()
+    {
+        var editor = Path("editor.sh");
+        File.WriteAllText(editor, $"#!/bin/sh\necho \"$@\" > {Path("editor-args")}\n");
+        File.SetUnixFileMode(editor, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("QUABEVIK_EDITOR_PATH", editor);
+        return Path("editor-args");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("QUABEVIK_EDITOR_PATH", null);
+        Directory.Delete(Root, recursive: true);
+    }
 
     public static Eff_EffectObject Effect(string uuid, string name, params Eff_TrackObject[] tracks) =>
         new() { Uuid = uuid, Name = name, TrackList = tracks };
