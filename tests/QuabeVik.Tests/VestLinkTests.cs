@@ -9,14 +9,8 @@ public class VestLinkTests
 {
     private static async Task<JObject> StatusAsync(RpcClient client) => JObject.Parse(await client.CallAsync("get_status"));
 
-    private static async Task WaitConnectedAsync(RpcClient client, bool connected)
-    {
-        for (var i = 0; (await StatusAsync(client)).Value<bool>("connected") != connected; i++)
-        {
-            if (i > 300) throw new TimeoutException("vest link did not change");
-            await Task.Delay(100);
-        }
-    }
+    private static Task WaitConnectedAsync(RpcClient client, bool connected) =>
+        AppTests.Eventually(async () => (await StatusAsync(client)).Value<bool>("connected") == connected, 30000);
 
     private static string Track(int start) =>
         $"{{\"start_time\":{start},\"end_time\":{start + 100},\"start_intensity\":50,\"end_intensity\":50,\"intensity_mode\":\"Const\",\"action_type\":\"Shake\",\"once\":\"False\",\"interval\":0,\"index\":[1,2]}}";
