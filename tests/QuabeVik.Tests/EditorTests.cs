@@ -33,7 +33,11 @@ public class EditorTests
     private static List<NumericUpDown> InspectorNumbers(MainWindow w) =>
         w.FindControl<StackPanel>("GuideInspectorPanel")!.GetLogicalDescendants().OfType<NumericUpDown>().ToList();
 
-    private static Point Center(Visual v, Visual root) => v.TranslatePoint(new Point(v.Bounds.Width / 2, v.Bounds.Height / 2), root)!.Value;
+    private static Point Center(Visual v, Visual root, double dx = 0) => v.TranslatePoint(new Point(v.Bounds.Width / 2 + dx, v.Bounds.Height / 2), root)!.Value;
+
+    /// <summary>Runs the command of the window's button that shows this text, as a click does.</summary>
+    private static void Click(Window w, string text) =>
+        w.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text)).Command!.Execute(null);
 
     [AvaloniaFact]
     public void BuildEffect_TracksPointsInspectorDragAndRuler()
@@ -47,10 +51,10 @@ public class EditorTests
         Assert.Equal([(short)3, (short)100], shake.Model.index.Keys.Order());
 
         var numbers = InspectorNumbers(w); // start, end, interval, start intensity, end intensity
-        numbers[1].Value = 1200;
+        numbers[1].Value = 3000;
         numbers[3].Value = 80;
         Dispatch();
-        Assert.Equal((1200, 80), (shake.EndTime, shake.StartIntensity));
+        Assert.Equal((3000, 80, 1420), (shake.EndTime, shake.StartIntensity, vm.TimelineWidth));
         vm.AddElectricalCommand.Execute(null);
         Assert.Equal("电刺激", vm.SelectedTrack!.Kind);
         vm.ToggleCellCommand.Execute(vm.RightElec);
@@ -68,13 +72,13 @@ public class EditorTests
 
         Dispatch();
         var bar = w.GetVisualDescendants().OfType<Border>().First(b => b.DataContext == shake && b.Cursor != null);
-        var from = Center(bar, w);
+        var (from, to) = (Center(bar, w), Center(bar, w, 40)); // 40 px of the scaled lanes
         w.MouseDown(from, MouseButton.Left);
-        w.MouseMove(from + new Point(40, 0));
-        w.MouseUp(from + new Point(40, 0), MouseButton.Left);
+        w.MouseMove(to);
+        w.MouseUp(to, MouseButton.Left);
         Dispatch();
-        Assert.Equal((100, 1300), (shake.StartTime, shake.EndTime));
-        Assert.Equal(1500, vm.Ticks[^1].X / 0.4);
+        Assert.Equal((100, 3100), (shake.StartTime, shake.EndTime));
+        Assert.Equal(3500, vm.Ticks[^1].X / 0.4);
         var tickLefts = w.GetVisualDescendants().OfType<ContentPresenter>().Where(p => p.DataContext is TickMark).Select(Canvas.GetLeft);
         Assert.Equal(vm.Ticks.Select(t => t.X), tickLefts);
         Assert.False(w.GetVisualDescendants().OfType<ContentPresenter>().First(p => p.DataContext is TickMark).FindAncestorOfType<ItemsControl>()!.ClipToBounds);
@@ -84,6 +88,7 @@ public class EditorTests
     public void UndoRedo_ByButtonsAndKeys()
     {
         var (w, vm) = Open();
+        vm.EffectName = "boom";
         vm.AddShakeCommand.Execute(null);
         InspectorNumbers(w)[0].Value = 200; // first inspector edit of this selection takes one undo point
         InspectorNumbers(w)[1].Value = 900;
@@ -98,6 +103,7 @@ public class EditorTests
         vm.RedoCommand.Execute(null);
         Assert.Equal((200, 900), (vm.SelectedTrack!.StartTime, vm.SelectedTrack.EndTime));
         Assert.False(vm.CanRedo);
+        Assert.Equal("boom", vm.EffectName);
     }
 
     [AvaloniaFact]
@@ -136,10 +142,14 @@ public class EditorTests
     public async Task SaveThenOpenFromTheCommandLine_KeepsEveryField()
     {
         using var ws = new Workspace();
-        var (_, vm) = Open();
+        var (w, vm) = Open();
         Built(vm, ws.Path("boom.eff"));
         await vm.SaveCommand.ExecuteAsync(null);
         Assert.Equal(("已保存", ws.Path("boom.eff")), (vm.StatusText, vm.TitlePath));
+        vm.PickFileRequested = _ => Task.FromResult<string?>(ws.Path("copy.eff"));
+        Click(w, "另存为");
+        Assert.Equal("QuabeVik 效果编辑器 - " + ws.Path("copy.eff"), w.Title);
+        Assert.True(File.Exists(ws.Path("boom.eff")) && File.Exists(ws.Path("copy.eff")));
 
         var (_, reopened) = Open(ws.Path("boom.eff"));
         Assert.Equal("boom", reopened.EffectName);
@@ -150,8 +160,11 @@ public class EditorTests
         Assert.Equal((true, (short)0), (electrical.Once, electrical.index.Keys.Single()));
 
         File.WriteAllText(ws.Path("bad.eff"), "not an effect");
-        var (_, bad) = Open(ws.Path("bad.eff"));
+        var (badWindow, bad) = Open(ws.Path("bad.eff"));
         Assert.StartsWith("载入失败", bad.StatusText);
+        bad.PickFileRequested = _ => Task.FromResult<string?>(ws.Path("fresh.eff"));
+        Click(badWindow, "保存");
+        Assert.NotEmpty(IxreZa.Utils.DataUtils.LoadEffectObject(ws.Path("fresh.eff"))!.Uuid!);
     }
 
     [AvaloniaFact]

@@ -64,6 +64,8 @@ public partial class EditorViewModel : ObservableObject
     }
 
     [ObservableProperty] private string _effectName = string.Empty;
+    /// <summary>The name lives in the effect itself, so undo and redo snapshots carry it.</summary>
+    partial void OnEffectNameChanged(string value) => _manager.Current.name = value;
     [ObservableProperty] private string _titlePath = "未命名效果";
     [ObservableProperty] private string _statusText = string.Empty;
 
@@ -148,7 +150,7 @@ public partial class EditorViewModel : ObservableObject
 
     /// <summary>所有 TrackRow 走这里创建 —— 让 BeforeChange 钩子统一接上。</summary>
     private TrackRow NewRow(EffectEdit_TrackObj model)
-        => new(model) { BeforeChange = OnTrackBeforeChange };
+        => new(model) { BeforeChange = OnTrackBeforeChange, TimeEdited = RebuildTimeline };
 
     /// <summary>无参构造:设计器/预览使用。</summary>
     public EditorViewModel() : this(null, null) { }
@@ -165,10 +167,10 @@ public partial class EditorViewModel : ObservableObject
     {
         AppId = appId;
         BuildCells();
-        // A missing or nonexistent path starts a new, empty effect instead of failing.
+        // A missing, nonexistent or unreadable path starts a new, empty effect instead of failing.
         if (!string.IsNullOrEmpty(openPath) && System.IO.File.Exists(openPath))
             LoadFrom(openPath);
-        else
+        if (_manager.CurrentPath == null)
             NewEffect();
     }
 

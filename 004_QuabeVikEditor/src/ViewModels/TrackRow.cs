@@ -11,6 +11,9 @@ public class TrackRow : ObservableObject
 
     /// <summary>编辑动作撤销点（在 ObservableObject 基础上补这一个）。</summary>
     public Action? BeforeChange;
+
+    /// <summary>起止时间经 inspector 改动后（拖动不走这里，松手时统一重建时间轴）。</summary>
+    public Action? TimeEdited;
     public EffectEdit_TrackObj Model { get; }
 
     /// <summary>
@@ -66,6 +69,7 @@ public class TrackRow : ObservableObject
             OnPropertyChanged(nameof(TimeRangeText));
             OnPropertyChanged(nameof(BarLeft));
             OnPropertyChanged(nameof(BarWidth));
+            TimeEdited?.Invoke();
         }
         get => Model.StartTime;
     }
@@ -84,6 +88,7 @@ public class TrackRow : ObservableObject
             OnPropertyChanged();
             OnPropertyChanged(nameof(TimeRangeText));
             OnPropertyChanged(nameof(BarWidth));
+            TimeEdited?.Invoke();
         }
         get => Model.EndTime;
     }

@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         var nameScope = new NameScope();
         NameScope.SetNameScope(this, nameScope);
 
-        Title = "QuabeVik 效果编辑器";
+        this.Bind(TitleProperty, new Binding("TitlePath") { StringFormat = "QuabeVik 效果编辑器 - {0}" });
         Icon = new WindowIcon(AssetLoader.Open(new Uri(AssetRoot + "icon.png")));
         Width = 1280;
         Height = 900;
@@ -199,6 +199,12 @@ public partial class MainWindow : Window
         var saveButton = new Button { Classes = { "primary" }, Content = "保存" };
         saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
 
+        var newButton = new Button { Classes = { "primary" }, Content = "新建" };
+        newButton.Bind(Button.CommandProperty, new Binding("NewEffectCommand"));
+
+        var saveAsButton = new Button { Classes = { "primary" }, Content = "另存为" };
+        saveAsButton.Bind(Button.CommandProperty, new Binding("SaveAsCommand"));
+
         var exitButton = new Button { Classes = { "ghost" }, Content = "退出" };
         exitButton.Click += OnExit;
 
@@ -213,7 +219,7 @@ public partial class MainWindow : Window
             Spacing = 20,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            Children = { undoButton, GuideOpenButton, saveButton, exitButton, redoButton }
+            Children = { undoButton, newButton, GuideOpenButton, saveButton, saveAsButton, exitButton, redoButton }
         };
 
         return new Border

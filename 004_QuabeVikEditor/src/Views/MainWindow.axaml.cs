@@ -230,7 +230,8 @@ public partial class MainWindow : Window
                   : local >= width - EdgeGrip ? DragMode.ResizeRight
                   : DragMode.Move;
         _dragTrack = track;
-        _dragStartX = e.GetPosition(this).X;
+        // The stage is scaled by its Viewbox: positions are taken in the lanes' own coordinates.
+        _dragStartX = e.GetPosition(LanesScroll).X;
         _dragOrigStart = track.StartTime;
         _dragOrigEnd = track.EndTime;
         _dragPushedUndo = false;
@@ -250,7 +251,7 @@ public partial class MainWindow : Window
             (DataContext as EditorViewModel)?.PushUndo();
             _dragPushedUndo = true;
         }
-        var dx = e.GetPosition(this).X - _dragStartX;
+        var dx = e.GetPosition(LanesScroll).X - _dragStartX;
         // The divisor 0.4 treats each pixel of drag as 2.5 units of track time; for example a 10
         // px drag gives round(10 / 0.4) = 25.
         var delta = (int)Math.Round(dx / 0.4);
