@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Newtonsoft.Json.Linq;
 using QuabeVik.App.I18n;
 using QuabeVik.App.ViewModels;
@@ -66,7 +67,9 @@ public class AppTests
     {
         using var ws = new Workspace();
         using var daemon = StartDaemon();
+        GamesTests.Serve(GamesTests.Game(1, "Sky Arena"));
         var (window, vm) = await OpenAsync();
+        await vm.OpenAppCommand.ExecuteAsync(vm.UninstalledGames.Single());
         vm.SaveWindowSize(1100, 700);
         var settingsNav = window.FindControl<Button>("GuideSettingsNav")!;
         var chinese = vm.SelectedLanguage;
@@ -75,6 +78,10 @@ public class AppTests
             vm.SelectedLanguage = vm.Languages.Single(l => l.Code == "en");
             Dispatcher.UIThread.RunJobs();
             Assert.Equal("Settings", settingsNav.Content);
+            var shown = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+            Assert.Contains("Game folder not set", shown);
+            Assert.Contains("Install", shown);
+            Assert.Contains("Direct", shown); // the launch-mode box's choice
             var saved = JObject.Parse(File.ReadAllText(ws.Path("config", "quabevik", "app.json")));
             Assert.Equal(("en", 1100), (saved.Value<string>("language"), saved.Value<int>("window_width")));
         }

@@ -59,6 +59,21 @@ public class DeviceTests
     }
 
     [AvaloniaFact]
+    public async Task DiscoverDialog_WithNoBus_EndsEmptyAndFreesTheClient()
+    {
+        using var ws = new Workspace();
+        using var daemon = StartDaemon(); // no bus: its scan fails and is never answered
+        using var client = await RpcClient.ConnectAsync();
+        var (_, vm) = await OpenAsync();
+
+        var discover = new DiscoverBleViewModel(vm.Client);
+        await Until(() => !discover.IsScanning);
+        Assert.True(discover.DevicesEmpty);
+        vm.Electrical = 300;
+        await Eventually(async () => await client.CallAsync("get_electrical") == "300");
+    }
+
+    [AvaloniaFact]
     public async Task FeedbackWindow_LightsTheDotsOfEveryEffectPlayed()
     {
         using var ws = new Workspace();

@@ -38,7 +38,7 @@ public partial class DiscoverBleViewModel : ObservableObject
         DevicesEmpty = false;
         try
         {
-            var resp = await _client.CallAsync("ble_scan");
+            var resp = await _client.CallAsync("ble_scan", "", MainViewModel.CallTimeout);
             // The list is cleared only after the call returns, so a rescan keeps the old results
             // visible until new ones arrive; a thrown call leaves them in place.
             Devices.Clear();
@@ -73,12 +73,12 @@ public partial class DiscoverBleViewModel : ObservableObject
         {
             // Polls for up to 25 seconds; if no match arrives in time, the row's spinner stops and
             // the dialog stays open without any message.
-            await _client.CallAsync("ble_connect", item.Mac);
+            await _client.CallAsync("ble_connect", item.Mac, MainViewModel.CallTimeout);
             // 每秒轮询一次，等到 daemon 报告已连接（最多 25 秒）
             for (int i = 0; i < 25; i++)
             {
                 await Task.Delay(1000);
-                var status = await _client.CallAsync("get_status");
+                var status = await _client.CallAsync("get_status", "", MainViewModel.CallTimeout);
                 if (status == null) continue;
                 var obj = JObject.Parse(status);
                 // The MAC comparison ignores case; a status of connected to a different unit does

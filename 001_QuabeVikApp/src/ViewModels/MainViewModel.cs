@@ -24,7 +24,7 @@ public enum AppPage { Games, Detail, Device, Settings }
 public partial class MainViewModel : ObservableObject
 {
     private static readonly TimeSpan InstallTimeout = TimeSpan.FromMinutes(10);
-    private static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(15);
+    internal static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(15);
     private static Localizer L => Localizer.Instance;
 
     private List<GameCardItem> _allGames = new();
@@ -292,7 +292,9 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task RevertEffect(EffectItem effect)
     {
-        await CallAsync("revert_effect", new JObject { ["app_id"] = effect.AppId, ["uuid"] = effect.Uuid }.ToString());
+        // The daemon keeps the effects it loaded: registering the game again loads the original, as the editor does after a save.
+        if (await CallAsync("revert_effect", new JObject { ["app_id"] = effect.AppId, ["uuid"] = effect.Uuid }.ToString()) != null)
+            await CallAsync("register_app", effect.AppId);
         await RefreshLibraryAsync();
     }
 
@@ -402,6 +404,8 @@ public partial class MainViewModel : ObservableObject
         {
             L.Current = value;
             OnPropertyChanged();
+            // The cards' texts come from the language: raise them again in the new one.
+            foreach (var card in _allGames) card.RefreshStates();
         }
     }
 
