@@ -28,7 +28,8 @@ public class VestLinkTests
 
         var status = await StatusAsync(client);
         Assert.Equal(("Quabevik_C0FFEE", "C0:FF:EE:00:00:01", "ME01", true), (status.Value<string>("device_name"), status.Value<string>("mac"), status.Value<string>("vest_style"), status.Value<bool>("has_bluetooth")));
-        await Task.Delay(2500); // the vest reports its batteries every 2 s
+        // The vest's first report, sent as notifications start, stands: its next comes 2 s later.
+        await AppTests.Eventually(async () => (await StatusAsync(client)).Value<int?>("left_battery") != null, 1000);
         status = await StatusAsync(client);
         Assert.Equal((100, 75, 50), (status.Value<int>("vest_battery"), status.Value<int>("left_battery"), status.Value<int>("right_battery")));
         Assert.Equal("C0:FF:EE:00:00:01", DaemonConfig.Load().LastDeviceMac);

@@ -453,6 +453,8 @@ public class VestDevice
             throw new InvalidOperationException("未匹配到已知写特征,固件 UUID 可能有变");
         }
 
+        // Battery readings from a previous vest must not show for this one.
+        _status.ResetBattery();
         if (notifyChar is not null)
         {
             notifyChar.Value += (_, args) =>
@@ -493,8 +495,6 @@ public class VestDevice
         _status.Connected = true;
         _status.DeviceName = name;
         _status.Mac = address;
-        // Battery readings from a previous vest must not show for this one.
-        _status.ResetBattery();
         Console.WriteLine($"[BLE] 已连接 {name},等待效果指令");
         DeviceConnected?.Invoke(address);
     }
