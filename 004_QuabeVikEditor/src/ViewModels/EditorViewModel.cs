@@ -288,9 +288,6 @@ public partial class EditorViewModel : ObservableObject
     [RelayCommand]
     private async Task PlayAsync()
     {
-        // The edited name is copied into the model first, because ToPlayJson serialises the
-        // manager's current effect.
-        _manager.Current.name = EffectName;
         try
         {
             await _client.CallAsync("play_effect_by_content", _manager.ToPlayJson());
@@ -358,7 +355,6 @@ public partial class EditorViewModel : ObservableObject
 
     private async Task SaveToAsync(string path)
     {
-        _manager.Current.name = EffectName;
         try
         {
             _manager.Save(path);
