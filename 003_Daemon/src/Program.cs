@@ -21,6 +21,10 @@ static class Program
 
     static async Task<int> Main(string[] args)
     {
+        var config = DaemonConfig.Load();
+        // This must run before the install and list options, the encoder or the RPC server touch
+        // the library so that a configured workspace root takes effect.
+        EffectLibrary.SetAppsRoot(config.WorkspaceRoot);
         var installIdx = Array.IndexOf(args, "--install-eff");
         if (installIdx >= 0)
         {
@@ -33,18 +37,12 @@ static class Program
         if (listIdx >= 0)
         {
             if (listIdx + 1 >= args.Length) { Console.WriteLine("用法: --list-eff <AppID>"); return 1; }
-            // Listing reads the default library location, because this branch returns before the
-            // workspace root from config is applied.
             foreach (var curve in EffectLibrary.LoadApp(args[listIdx + 1]))
                 Console.WriteLine($"  {curve.uuid}  {curve.name}  ({curve.trackList.Length} 轨道)");
             return 0;
         }
 
         var testMode = args.Contains("--test");
-        var config = DaemonConfig.Load();
-        // This must run before the encoder or RPC server touch the library so that a configured
-        // workspace root takes effect.
-        EffectLibrary.SetAppsRoot(config.WorkspaceRoot);
         var eIdx = Array.IndexOf(args, "--electrical");
         // A non-numeric or missing value is silently ignored and leaves the stored slider
         // unchanged; out-of-range numbers are clamped, e.g. 1500 becomes 1000.
@@ -96,10 +94,10 @@ static class Program
             Console.WriteLine("测试模式:等待连接后按回车发送测试震动帧,q 回车退出");
             while (!cts.IsCancellationRequested)
             {
-                // Any line other than "q", including an empty one, sends a frame; a null at end of
-                // input does too.
+                // Any line other than "q", including an empty one, sends a frame; end of input
+                // quits like "q".
                 var line = Console.ReadLine();
-                if (line?.Trim().ToLowerInvariant() == "q") { cts.Cancel(); break; }
+                if (line is null || line.Trim().ToLowerInvariant() == "q") { cts.Cancel(); break; }
                 await vest.SendPairAsync(TestShakeFrame, Array.Empty<byte>());
                 Console.WriteLine("[发送] " + Convert.ToHexString(TestShakeFrame) + " + 空电击帧");
             }

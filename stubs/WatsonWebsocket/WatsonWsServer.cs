@@ -13,9 +13,10 @@ public class ClientMetadata(Guid guid, string ipPort)
     public string IpPort { get; } = ipPort;
 }
 
-public class ConnectionEventArgs(ClientMetadata client) : EventArgs
+public class ConnectionEventArgs(ClientMetadata client, HttpListenerRequest httpRequest) : EventArgs
 {
     public ClientMetadata Client { get; } = client;
+    public HttpListenerRequest HttpRequest { get; } = httpRequest;
 }
 
 public class MessageReceivedEventArgs(ClientMetadata client, ArraySegment<byte> data) : EventArgs
@@ -66,7 +67,7 @@ public class WatsonWsServer : IDisposable
         catch { return; }
         var client = new ClientMetadata(Guid.NewGuid(), context.Request.RemoteEndPoint.ToString());
         _clients[client.Guid] = (socket, new SemaphoreSlim(1, 1));
-        ClientConnected?.Invoke(this, new ConnectionEventArgs(client));
+        ClientConnected?.Invoke(this, new ConnectionEventArgs(client, context.Request));
         var buffer = new byte[16 * 1024];
         using var message = new MemoryStream();
         try
@@ -88,7 +89,7 @@ public class WatsonWsServer : IDisposable
         finally
         {
             _clients.TryRemove(client.Guid, out _);
-            ClientDisconnected?.Invoke(this, new ConnectionEventArgs(client));
+            ClientDisconnected?.Invoke(this, new ConnectionEventArgs(client, context.Request));
             socket.Dispose();
         }
     }
@@ -110,6 +111,12 @@ public class WatsonWsServer : IDisposable
         {
             client.SendLock.Release();
         }
+    }
+
+    /// <summary>Drops the client's connection; its receive loop then ends and ClientDisconnected fires.</summary>
+    public void DisconnectClient(Guid guid)
+    {
+        if (_clients.TryGetValue(guid, out var client)) client.Socket.Abort();
     }
 
     public void Dispose()

@@ -6,7 +6,7 @@ appended as one hex line to the write log) and notify characteristic 6e400003 (f
 a 20-byte status frame with battery readings every 2 s, as the vest sends it), then sets ServicesResolved. org.bluez.Mock.DropLink on
 the device drops the link as a vest walking away would.
 
-Parameters (JSON): write_log (path), address, name.
+Parameters (JSON): write_log (path), address, name, service (the GATT service UUID, 6e400001 unless given).
 '''
 import dbus
 from gi.repository import GLib
@@ -43,6 +43,7 @@ def load(mock, parameters):
     address = parameters.get('address', 'C0:FF:EE:00:00:01')
     device_path = ADAPTER_PATH + '/dev_' + address.replace(':', '_')
     write_log = parameters.get('write_log', '/tmp/quabevik-vest-writes.log')
+    service_uuid = parameters.get('service', SERVICE_UUID)
 
     def start_discovery(adapter):
         _set(adapter, 'org.bluez.Adapter1', Discovering=True)
@@ -89,7 +90,7 @@ def load(mock, parameters):
         if service_path in mockobject.objects:
             return
         _add(mock, service_path, 'org.bluez.GattService1', {
-            'UUID': dbus.String(SERVICE_UUID), 'Device': dbus.ObjectPath(device_path), 'Primary': dbus.Boolean(True),
+            'UUID': dbus.String(service_uuid), 'Device': dbus.ObjectPath(device_path), 'Primary': dbus.Boolean(True),
         }, [])
         for number, uuid, flags in ((0x11, WRITE_UUID, ['write-without-response', 'write']), (0x13, NOTIFY_UUID, ['notify'])):
             _add(mock, f'{service_path}/char{number:04x}', 'org.bluez.GattCharacteristic1', {
@@ -128,7 +129,7 @@ def load(mock, parameters):
         'Connected': dbus.Boolean(False),
         'ServicesResolved': dbus.Boolean(False),
         'RSSI': dbus.Int16(-50),
-        'UUIDs': dbus.Array([SERVICE_UUID], signature='s'),
+        'UUIDs': dbus.Array([service_uuid], signature='s'),
     }, [
         ('Connect', '', '', connect),
         ('Disconnect', '', '', disconnect),

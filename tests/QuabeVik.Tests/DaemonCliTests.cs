@@ -2,6 +2,7 @@ using System.Diagnostics;
 using IxreZa;
 using IxreZa.Utils;
 using Newtonsoft.Json.Linq;
+using QuabeVik.Daemon;
 using QuabeVik.Daemon.Effects;
 using static QuabeVik.Tests.Workspace;
 
@@ -64,11 +65,13 @@ public class DaemonCliTests
             ["sub/b.eff_asset"] = Bytes(Effect("u-b", "kick", Shake(0, 100, 50, 1), Shake(100, 200, 50, 2)), Eff_EffectObject.Serializer),
         });
 
+        new DaemonConfig { WorkspaceRoot = ws.Path("configured") }.Save();
+
         var (code, output) = RunDaemon("--install-eff", "42", pack);
 
         Assert.Equal(0, code);
         Assert.Contains("已安装 2 个文件", output);
-        Assert.True(File.Exists(Path.Combine(EffectLibrary.AppEffectDir("42"), "b.eff_asset")));
+        Assert.True(File.Exists(ws.Path("configured", "data", "42", "eff", "b.eff_asset")));
         var listed = RunDaemon("--list-eff", "42");
         Assert.Contains("u-a  hit  (1 轨道)", listed.Output);
         Assert.Contains("u-b  kick  (2 轨道)", listed.Output);

@@ -107,13 +107,19 @@ public sealed class RpcServerTests : IAsyncLifetime
         var game = Directory.CreateDirectory(_ws.Path("game", "inner")).Parent!.FullName;
         var outside = _ws.Path("outside.txt");
         File.WriteAllText(outside, "keep");
-        var v1 = files.Add("v1.pack", ModPack(1, "plugins/old.dll"));
-        var v2 = files.Add("v2.pack", ModPack(2, "plugins/new.dll", "../outside.txt"));
-        string Body(string url) => new JObject { ["app_id"] = "42", ["url"] = url, ["game_path"] = game }.ToString();
+        byte[] pack1 = ModPack(1, "plugins/old.dll"), pack2 = ModPack(2, "plugins/new.dll", "../outside.txt");
+        var (v1, v2) = (files.Add("v1.pack", pack1), files.Add("v2.pack", pack2));
+        string Body(string url, byte[]? pack) => new JObject { ["app_id"] = "42", ["url"] = url, ["md5"] = pack == null ? null : Md5(pack), ["game_path"] = game }.ToString();
 
-        Assert.Equal("ok", await _client.CallAsync("install_mod_from_url", Body(v1)));
+        // A browser page may not install, nor may a request without the pack's md5.
+        using var page = await RpcClient.ConnectAsync("http://page.example");
+        await Assert.ThrowsAnyAsync<Exception>(() => page.CallAsync("install_mod_from_url", Body(v1, pack1)));
+        Assert.StartsWith("error: ", await _client.CallAsync("install_mod_from_url", Body(v1, null)));
+        Assert.False(Directory.Exists(Path.Combine(game, "plugins")));
+
+        Assert.Equal("ok", await _client.CallAsync("install_mod_from_url", Body(v1, pack1)));
         Assert.True(File.Exists(Path.Combine(game, "plugins", "old.dll")));
-        Assert.Equal("ok", await _client.CallAsync("install_mod_from_url", Body(v2)));
+        Assert.Equal("ok", await _client.CallAsync("install_mod_from_url", Body(v2, pack2)));
 
         Assert.False(File.Exists(Path.Combine(game, "plugins", "old.dll")));
         Assert.True(File.Exists(Path.Combine(EffectLibrary.AppDir("42"), "app", "readme.txt")));

@@ -89,9 +89,11 @@ public sealed class RpcClient : IDisposable
     private readonly System.Net.WebSockets.ClientWebSocket _socket = new();
     private int _reqId;
 
-    public static async Task<RpcClient> ConnectAsync()
+    /// <summary>With an origin, connects as a browser page does.</summary>
+    public static async Task<RpcClient> ConnectAsync(string? origin = null)
     {
         var client = new RpcClient();
+        if (origin != null) client._socket.Options.SetRequestHeader("Origin", origin);
         await client._socket.ConnectAsync(new Uri("ws://127.0.0.1:18233/v1/tact/"), CancellationToken.None);
         return client;
     }
@@ -197,20 +199,24 @@ public sealed class VestStandIn : IDisposable
     public string Address { get; }
     public string WritesLog => System.IO.Path.Combine(Dir, "writes.log");
 
-    public VestStandIn()
+    /// <summary>With a service UUID, the vest's firmware offers that GATT service instead of its own.</summary>
+    public VestStandIn(string? service = null)
     {
-        Run("start");
+        Run("start", service);
         Address = File.ReadAllLines(System.IO.Path.Combine(Dir, "address"))[0];
     }
 
     public void Drop() => Run("drop");
 
-    private void Run(string verb)
+    public bool Connected() => Run("connected").Trim() == "true";
+
+    private string Run(string verb, string? service = null)
     {
-        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash", [Script, verb, Dir]) { RedirectStandardOutput = true })!;
-        p.StandardOutput.ReadToEnd();
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash", [Script, verb, Dir, service ?? ""]) { RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         if (p.ExitCode != 0) throw new InvalidOperationException($"vest-standin {verb} failed");
+        return output;
     }
 
     public void Dispose()

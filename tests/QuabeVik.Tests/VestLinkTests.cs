@@ -74,6 +74,31 @@ public class VestLinkTests
     }
 
     [Fact]
+    public async Task AVestWithoutAKnownServiceIsDisconnectedAgain()
+    {
+        using var ws = new Workspace();
+        using var vest = new VestStandIn("0000abcd-0000-1000-8000-00805f9b34fb");
+        using var daemon = new DaemonProcess(ws, vest);
+        await daemon.WaitForOutputAsync("未匹配到已知写特征");
+
+        Assert.False(vest.Connected());
+    }
+
+    [Fact]
+    public void KeepEffectFramesAndTheirStopCarryTheRegisteredId()
+    {
+        var encoder = new EffectFrameEncoder();
+        var id = (byte)encoder.RegisterKeepEffect("k");
+        var (keep, _) = encoder.Encode(EffectObject.FromJson($"{{\"uuid\":\"k\",\"keep\":\"True\",\"tracks\":[{Track(0)}]}}"));
+        var (shake, electrical) = encoder.Encode(EffectObject.FromJson("{\"uuid\":\"s\",\"tracks\":[{\"action_type\":\"Stop\",\"stop_name\":\"k\"}]}"));
+
+        Assert.Equal((0x03, id), (keep[3], keep[4]));
+        byte[] stop = [0x68, 0x68, 0x01, 0x20, id, .. new byte[14], 0x16];
+        Assert.Equal(stop, shake);
+        Assert.Equal(stop, electrical);
+    }
+
+    [Fact]
     public async Task TestMode_EnterSendsTheTestFramePairAndQQuits()
     {
         using var ws = new Workspace();

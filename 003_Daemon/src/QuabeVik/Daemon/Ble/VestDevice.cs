@@ -109,7 +109,9 @@ public class VestDevice
             var finished = await Task.WhenAny(adaptersTask, Task.Delay(TimeSpan.FromSeconds(2)));
             if (finished == adaptersTask)
             {
-                registrationReady = (await adaptersTask).Count > 0;
+                var adapters = await adaptersTask;
+                registrationReady = adapters.Count > 0;
+                foreach (var adapter in adapters) adapter.Dispose();
             }
 
             return registrationReady;
@@ -129,8 +131,10 @@ public class VestDevice
             return [];
         }
 
-        var adapter = adapters[0];
+        using var adapter = adapters[0];
         await adapter.SetPoweredAsync(true);
+        // The connect loop may be discovering already; its search is left to it to stop.
+        var loopDiscovering = await adapter.GetDiscoveringAsync();
         try
         {
             await adapter.StartDiscoveryAsync();
@@ -144,7 +148,7 @@ public class VestDevice
         await Task.Delay(timeout);
         try
         {
-            await adapter.StopDiscoveryAsync();
+            if (!loopDiscovering) await adapter.StopDiscoveryAsync();
         }
         catch
         {
@@ -404,7 +408,7 @@ public class VestDevice
             throw new InvalidOperationException("未找到蓝牙适配器,确认 USB 直通与 bluetooth 服务状态");
         }
 
-        var adapter = adapters[0];
+        using var adapter = adapters[0];
         await adapter.SetPoweredAsync(true);
 
         var device = await FindDeviceAsync(adapter, TimeSpan.FromSeconds(30));
@@ -442,15 +446,32 @@ public class VestDevice
             }
         }
 
-        // Characteristics cannot be looked up until BlueZ reports services resolved; this wait
-        // throws after 15 s.
-        await device.WaitForPropertyValueAsync("ServicesResolved", true, TimeSpan.FromSeconds(15));
-
-        // 按优先服务集依次匹配写特征与通知特征
-        var (writeChar, notifyChar) = await ResolveCharacteristicsAsync(device);
-        if (writeChar is null)
+        GattCharacteristic? writeChar, notifyChar;
+        try
         {
-            throw new InvalidOperationException("未匹配到已知写特征,固件 UUID 可能有变");
+            // Characteristics cannot be looked up until BlueZ reports services resolved; this wait
+            // throws after 15 s.
+            await device.WaitForPropertyValueAsync("ServicesResolved", true, TimeSpan.FromSeconds(15));
+
+            // 按优先服务集依次匹配写特征与通知特征
+            (writeChar, notifyChar) = await ResolveCharacteristicsAsync(device);
+            if (writeChar is null)
+            {
+                throw new InvalidOperationException("未匹配到已知写特征,固件 UUID 可能有变");
+            }
+        }
+        catch
+        {
+            // The link is up but unusable: drop it, or the vest stays connected untracked.
+            try
+            {
+                await device.DisconnectAsync();
+            }
+            catch
+            {
+            }
+
+            throw;
         }
 
         // Battery readings from a previous vest must not show for this one.
@@ -507,9 +528,9 @@ public class VestDevice
         Device? found = null;
         var foundSignal = new TaskCompletionSource();
 
-        // The handler is attached to the shared adapter on every scan and never removed; found
-        // guards against matches after the first.
-        adapter.DeviceFound += async (sender, args) =>
+        // The handler is removed when discovery ends; found guards against matches after the
+        // first.
+        DeviceChangeEventHandlerAsync onDeviceFound = async (sender, args) =>
         {
             if (found is not null)
             {
@@ -537,6 +558,7 @@ public class VestDevice
                 foundSignal.TrySetResult();
             }
         };
+        adapter.DeviceFound += onDeviceFound;
 
         Console.WriteLine(_targetMac is null
             ? "[BLE] 按设备名前缀扫描背心 ..."
@@ -546,6 +568,7 @@ public class VestDevice
         // Discovery stops on the first match or after the timeout, whichever comes first.
         await Task.WhenAny(foundSignal.Task, Task.Delay(timeout));
         await adapter.StopDiscoveryAsync();
+        adapter.DeviceFound -= onDeviceFound;
 
         return found;
     }

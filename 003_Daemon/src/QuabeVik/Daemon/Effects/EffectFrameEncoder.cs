@@ -82,14 +82,14 @@ public class EffectFrameEncoder
         {
             if (p.action_type == ActionType.Stop)
             {
-                BuildStopBytes(wifiBytes, p);
-                BuildStopBytes(bleBytes, p);
+                if (BuildStopBytes(wifiBytes, p)) shake++;
+                if (BuildStopBytes(bleBytes, p)) electrical++;
                 break;
             }
 
             if (p.action_type == ActionType.Shake)
             {
-                BuildShakeBytes(wifiBytes, p, obj.keep);
+                BuildShakeBytes(wifiBytes, p, obj.keep, obj.uuid);
                 shake++;
                 if (p.intensity_mode == IntensityMode.FadeInAndOut) shake++;
             }
@@ -112,15 +112,15 @@ public class EffectFrameEncoder
                 electrical > 0 ? bleBytes.ToArray() : Array.Empty<byte>());
     }
 
-    private void BuildShakeBytes(List<byte> bytes, TrackObject track, bool keep)
+    private void BuildShakeBytes(List<byte> bytes, TrackObject track, bool keep, string uuid)
     {
         var tempBytes = new List<byte>();
 
         byte eventFlag = track.intensity_mode == IntensityMode.Const
             ? (byte)(keep ? 0x03 : 0x01)
             : (byte)(keep ? 0x04 : 0x02);
-        // 持续效果使用 0 号 ID,其余使用当前 ID
-        byte idOnce = (byte)(keep ? 0 : _idCount);
+        // 持续效果使用登记时分配的 ID(停止命令按它停),其余使用当前 ID
+        byte idOnce = (byte)(keep ? _registeredEffectIds.GetValueOrDefault(uuid) : _idCount);
 
         bytes.Add(eventFlag);
         bytes.Add(idOnce);
@@ -255,13 +255,14 @@ public class EffectFrameEncoder
     }
 
     /// <summary>停止效果字节:命令 0x20 + 已注册的效果 ID 字节 + 14 字节 0。
-    /// stopName 未注册时不输出任何字节。</summary>
-    private void BuildStopBytes(List<byte> bytes, TrackObject track)
+    /// stopName 未注册时不输出任何字节,返回 false。</summary>
+    private bool BuildStopBytes(List<byte> bytes, TrackObject track)
     {
-        if (!_registeredEffectIds.TryGetValue(track.stopName, out ushort effectId)) return; // 未注册:静默丢弃
+        if (!_registeredEffectIds.TryGetValue(track.stopName, out ushort effectId)) return false; // 未注册:静默丢弃
         bytes.Add(0x20); // 停止命令
         bytes.Add((byte)effectId);
         for (int i = 0; i < 14; i++) bytes.Add(0x00);
+        return true;
     }
 
     private static void AddBigEndian(List<byte> bytes, int value)

@@ -41,7 +41,16 @@ public class RpcServer : IDisposable
         // 只绑定回环地址。
         _server = new WatsonWsServer("127.0.0.1", Port, ssl: false);
         _server.MessageReceived += OnMessageReceived;
-        _server.ClientConnected += (_, e) => Console.WriteLine($"[WS] 客户端接入: {e.Client.IpPort}");
+        _server.ClientConnected += (_, e) =>
+        {
+            // 浏览器页面的连接带 Origin 头:拒绝,只服务本机程序。
+            if (e.HttpRequest.Headers["Origin"] is not null)
+            {
+                _server.DisconnectClient(e.Client.Guid);
+                return;
+            }
+            Console.WriteLine($"[WS] 客户端接入: {e.Client.IpPort}");
+        };
         _server.ClientDisconnected += (sender, e) =>
         {
             _feedbackSubscribers.TryRemove(e.Client.Guid, out _);
@@ -91,7 +100,15 @@ public class RpcServer : IDisposable
             }
             else
             {
-                result = await HandleRequestAsync(method, body);
+                try
+                {
+                    result = await HandleRequestAsync(method, body);
+                }
+                catch (Exception ex)
+                {
+                    // 处理失败也要回复,否则调用方一直等结果。
+                    result = $"error: {ex.Message}";
+                }
             }
 
             var resp = new JObject
@@ -234,9 +251,9 @@ public class RpcServer : IDisposable
             var appId = req.Value<string>("app_id") ?? "";
             var url = req.Value<string>("url") ?? "";
             var md5 = req.Value<string>("md5");
-            if (appId.Length == 0 || url.Length == 0)
+            if (appId.Length == 0 || url.Length == 0 || string.IsNullOrEmpty(md5))
             {
-                return "error: app_id/url 缺失";
+                return "error: app_id/url/md5 缺失";
             }
 
             Console.WriteLine($"[WS] 下载效果包 {appId}: {url}");
@@ -261,9 +278,9 @@ public class RpcServer : IDisposable
             var url = req.Value<string>("url") ?? "";
             var md5 = req.Value<string>("md5");
             var gamePath = req.Value<string>("game_path");
-            if (appId.Length == 0 || url.Length == 0)
+            if (appId.Length == 0 || url.Length == 0 || string.IsNullOrEmpty(md5))
             {
-                return "error: app_id/url 缺失";
+                return "error: app_id/url/md5 缺失";
             }
 
             Console.WriteLine($"[WS] 下载 Mod 包 {appId}: {url}(游戏目录: {gamePath ?? "-"})");
@@ -436,11 +453,11 @@ public class RpcServer : IDisposable
     private string HandlePlayByContent(string body)
     {
         var now = Environment.TickCount64;
-        if (now - Interlocked.Read(ref _lastPlayByContent) < 10)
+        var last = Interlocked.Read(ref _lastPlayByContent);
+        if (now - last < 10 || Interlocked.CompareExchange(ref _lastPlayByContent, now, last) != last)
         {
             return "ok";
         }
-        Interlocked.Exchange(ref _lastPlayByContent, now);
         var effect = EffectObject.FromJson(body);
         effect.keep = false; /* content 播放是一次性的 */
         var (vestFrame, boardFrame) = _encoder.Encode(effect);
@@ -470,7 +487,7 @@ public class RpcServer : IDisposable
         return "ok";
     }
 
-    private void BroadcastFeedback(EffectObject effect)
+    private async void BroadcastFeedback(EffectObject effect)
     {
         if (_feedbackSubscribers.IsEmpty)
         {
@@ -486,7 +503,10 @@ public class RpcServer : IDisposable
         {
             try
             {
-                _server.SendAsync(guid, frame, System.Net.WebSockets.WebSocketMessageType.Text);
+                if (!await _server.SendAsync(guid, frame, System.Net.WebSockets.WebSocketMessageType.Text))
+                {
+                    _feedbackSubscribers.TryRemove(guid, out _);
+                }
             }
             catch
             {
