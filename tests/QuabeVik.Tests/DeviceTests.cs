@@ -73,6 +73,27 @@ public class DeviceTests
         await Eventually(async () => await client.CallAsync("get_electrical") == "300");
     }
 
+    [Fact]
+    public async Task FeedbackSubscription_OutlivesAHandlerThatFails()
+    {
+        using var ws = new Workspace();
+        using var server = StartDaemon();
+        var feedback = new QuabeVik.App.Services.FeedbackClient();
+        var received = 0;
+        feedback.EffectReceived += _ => { if (Interlocked.Increment(ref received) == 1) throw new InvalidOperationException(); };
+        await feedback.StartAsync();
+        using var client = await RpcClient.ConnectAsync();
+        await Task.Delay(300);
+
+        foreach (var uuid in new[] { "a", "b" })
+        {
+            await client.CallAsync("play_effect_by_content", $"{{\"uuid\":\"{uuid}\",\"tracks\":[]}}");
+            await Task.Delay(50);
+        }
+        await Eventually(() => Task.FromResult(received == 2));
+        feedback.Stop();
+    }
+
     [AvaloniaFact]
     public async Task FeedbackWindow_LightsTheDotsOfEveryEffectPlayed()
     {

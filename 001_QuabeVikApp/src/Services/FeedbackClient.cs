@@ -73,18 +73,25 @@ public class FeedbackClient
                     ms.Write(buffer, 0, recv.Count);
                 } while (!recv.EndOfMessage);
 
-                var frame = JObject.Parse(Encoding.UTF8.GetString(ms.ToArray()));
-                // Frames other than effect_feedback are skipped, including any reply to the
-                // subscription.
-                if (frame.Value<string>("Method") != "effect_feedback")
-                    continue;
-                var body = frame.Value<string>("Body");
-                if (string.IsNullOrEmpty(body))
-                    continue;
-                var json = Encoding.UTF8.GetString(Convert.FromBase64String(body));
-                // Runs on a thread-pool thread. Handlers that touch the UI must marshal to the
-                // dispatcher themselves.
-                EffectReceived?.Invoke(json);
+                try
+                {
+                    var frame = JObject.Parse(Encoding.UTF8.GetString(ms.ToArray()));
+                    // Frames other than effect_feedback are skipped, including any reply to the
+                    // subscription.
+                    if (frame.Value<string>("Method") != "effect_feedback")
+                        continue;
+                    var body = frame.Value<string>("Body");
+                    if (string.IsNullOrEmpty(body))
+                        continue;
+                    var json = Encoding.UTF8.GetString(Convert.FromBase64String(body));
+                    // Runs on a thread-pool thread. Handlers that touch the UI must marshal to the
+                    // dispatcher themselves.
+                    EffectReceived?.Invoke(json);
+                }
+                catch
+                {
+                    // 一帧坏数据或处理器出错:只跳过这一帧,订阅继续
+                }
             }
         }
         catch

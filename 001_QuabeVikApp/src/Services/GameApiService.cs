@@ -230,6 +230,8 @@ namespace QuabeVik.App.Services
                         }
                     case "p":
                         {
+                            // A paragraph inside a list item is already in that item's text.
+                            if (node.Ancestors("li").Any()) break;
                             var text = HtmlEntity.DeEntitize(node.InnerText).Trim();
                             if (text.Length > 0) blocks.Add(new GuideBlock("text", text));
                             break;

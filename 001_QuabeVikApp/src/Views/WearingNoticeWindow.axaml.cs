@@ -40,8 +40,7 @@ public partial class WearingNoticeWindow : Window
                     },
                     ImageBlockData image => new Image
                     {
-                        Source = new Bitmap(AssetLoader.Open(
-                            new Uri("avares://QuabeVik.App/Assets/notice/" + image.FileName))),
+                        Source = ReadNoticeImage(image.FileName),
                         Stretch = Avalonia.Media.Stretch.Uniform,
                         MaxWidth = 220,
                         Margin = new Thickness(0, 8, 12, 8),
@@ -75,6 +74,13 @@ public partial class WearingNoticeWindow : Window
             new Uri("avares://QuabeVik.App/Assets/notice/" + fileName));
         using var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
         return reader.ReadToEnd();
+    }
+
+    private static Bitmap ReadNoticeImage(string fileName)
+    {
+        using var stream = AssetLoader.Open(
+            new Uri("avares://QuabeVik.App/Assets/notice/" + fileName));
+        return new Bitmap(stream);
     }
 
     private record TextBlockData(string Text, bool Bold);
