@@ -306,8 +306,8 @@ public partial class EditorViewModel : ObservableObject
     {
         // Any earlier playhead timer is stopped first, so two timers never move PlayheadX at once.
         _playTimer?.Stop();
-        // A duration of zero or less leaves IsPlaying unchanged and shows no animation.
-        if (durationMs <= 0) return;
+        // A duration of zero or less ends any earlier preview and shows no animation.
+        if (durationMs <= 0) { IsPlaying = false; PlayheadX = 0; return; }
         _playDuration = durationMs;
         _playStartTick = Environment.TickCount64;
         IsPlaying = true;

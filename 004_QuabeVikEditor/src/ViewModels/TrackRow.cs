@@ -239,6 +239,8 @@ public class TrackRow : ObservableObject
         OnPropertyChanged(nameof(IntensityModeIndex));
         OnPropertyChanged(nameof(IsFadeVisible));
         OnPropertyChanged(nameof(TimeRangeText));
+        OnPropertyChanged(nameof(BarLeft));
+        OnPropertyChanged(nameof(BarWidth));
     }
     #endregion
 }
