@@ -17,12 +17,12 @@ namespace QuabeVik.App.Views {
     /// </summary>
     public partial class MainWindow : Window {
         
-        private partial class XamlClosure_5
+        private partial class TemplateBuilders
         {
-            public static object Build_8(global::System.IServiceProvider provider)
+            public static object BuildEffectRow(global::System.IServiceProvider provider)
             {
                 var context = CreateContext(provider);
-                var window = new global::Avalonia.Controls.Border() {
+                var row = new global::Avalonia.Controls.Border() {
                     Classes = {
                         "card",
                     },
@@ -57,7 +57,7 @@ namespace QuabeVik.App.Views {
                                 [!Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {
                                     Path = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.CompiledBindingPathBuilder()
                                         .Ancestor(typeof(global::Avalonia.Controls.Window), 0)
-                                        .Property((global::Avalonia.Data.Core.IPropertyInfo)global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
+                                        .Property(global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                                         .TypeCast<global::QuabeVik.App.ViewModels.MainViewModel>()
                                         .Property(ClrProperty("EditEffectCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
@@ -78,7 +78,7 @@ namespace QuabeVik.App.Views {
                                 [!Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {
                                     Path = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.CompiledBindingPathBuilder()
                                         .Ancestor(typeof(global::Avalonia.Controls.Window), 0)
-                                        .Property((global::Avalonia.Data.Core.IPropertyInfo)global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
+                                        .Property(global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                                         .TypeCast<global::QuabeVik.App.ViewModels.MainViewModel>()
                                         .Property(ClrProperty("RevertEffectCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
@@ -93,7 +93,7 @@ namespace QuabeVik.App.Views {
                                 [!Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {
                                     Path = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.CompiledBindingPathBuilder()
                                         .Ancestor(typeof(global::Avalonia.Controls.Window), 0)
-                                        .Property((global::Avalonia.Data.Core.IPropertyInfo)global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
+                                        .Property(global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                                         .TypeCast<global::QuabeVik.App.ViewModels.MainViewModel>()
                                         .Property(ClrProperty("PlayEffectCommand", typeof(global::System.Windows.Input.ICommand)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                         .Build(),
@@ -101,7 +101,7 @@ namespace QuabeVik.App.Views {
                                 [!Avalonia.Controls.Button.CommandParameterProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension() {}.ProvideValue(context),
                                 Content = new global::Avalonia.Controls.StackPanel() {
                                     Orientation = global::Avalonia.Layout.Orientation.Horizontal,
-                                    Spacing = (double)6,
+                                    Spacing = 6,
                                     Children = {
                                         SetValueOrBind(new global::Avalonia.Controls.TextBlock() {
                                             Classes = {
@@ -119,16 +119,16 @@ namespace QuabeVik.App.Views {
                         },
                     },
                 };
-                return window;
+                return row;
             }
 
-            public static object Build_9(global::System.IServiceProvider provider)
+            public static object BuildLanguageItem(global::System.IServiceProvider provider)
             {
                 var context = CreateContext(provider);
-                var window = new global::Avalonia.Controls.TextBlock() {
+                var item = new global::Avalonia.Controls.TextBlock() {
                     [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.ReflectionBindingExtension(@"Display") { }.ProvideValue(context),
                 };
-                return window;
+                return item;
             }
 
             private static global::Avalonia.Data.Core.IPropertyInfo ClrProperty(string name, global::System.Type type)

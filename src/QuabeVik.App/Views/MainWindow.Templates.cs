@@ -29,12 +29,12 @@ public partial class MainWindow : Window
     public static IDataTemplate GameCardTemplate { get; } = new FuncDataTemplate<GameCardItem>((_, _) => BuildGameCard());
 
     /// <summary>The game's effect row (edit, revert, play).</summary>
-    public static IDataTemplate EffectRowTemplate { get; } = new FuncDataTemplate<EffectItem>((_, _) => (Control)XamlClosure_5.Build_8(null!));
+    public static IDataTemplate EffectRowTemplate { get; } = new FuncDataTemplate<EffectItem>((_, _) => (Control)TemplateBuilders.BuildEffectRow(null!));
 
     /// <summary>The language ComboBox's item.</summary>
-    public static IDataTemplate LanguageItemTemplate { get; } = new FuncDataTemplate<LangOption>((_, _) => (Control)XamlClosure_5.Build_9(null!));
+    public static IDataTemplate LanguageItemTemplate { get; } = new FuncDataTemplate<LangOption>((_, _) => (Control)TemplateBuilders.BuildLanguageItem(null!));
 
-    private partial class XamlClosure_5
+    private partial class TemplateBuilders
     {
         /// <summary>A provider under which StaticResource in the templates finds the application's resources.</summary>
         private static IServiceProvider CreateContext(IServiceProvider? provider) => new ApplicationResourceContext(provider);
