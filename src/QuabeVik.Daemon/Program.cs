@@ -37,8 +37,8 @@ static class Program
         if (listIdx >= 0)
         {
             if (listIdx + 1 >= args.Length) { Console.WriteLine("用法: --list-eff <AppID>"); return 1; }
-            foreach (var curve in EffectLibrary.LoadApp(args[listIdx + 1]))
-                Console.WriteLine($"  {curve.uuid}  {curve.name}  ({curve.trackList.Length} 轨道)");
+            foreach (var effect in EffectLibrary.LoadApp(args[listIdx + 1]))
+                Console.WriteLine($"  {effect.uuid}  {effect.name}  ({effect.trackList.Length} 轨道)");
             return 0;
         }
 

@@ -2,10 +2,10 @@ namespace IxreZa.Utils;
 
 public class DataUtils
 {
-    public static AppInfo_Game? LoadAppEffectInfo(string? _curEffectPath)
+    public static AppInfo_Game? LoadAppEffectInfo(string? infoPath)
     {
-        if (_curEffectPath == null) return null;
-        var bytes = File.ReadAllBytes(_curEffectPath);
+        if (infoPath == null) return null;
+        var bytes = File.ReadAllBytes(infoPath);
         if (bytes == null) return null;
         var parseApp = AppInfo_Game.Serializer.Parse(bytes);
         // Callers can add to EffObjects without a null check, because a missing list becomes an

@@ -103,18 +103,18 @@ public class VestDevice
         try
         {
             var adaptersTask = BlueZManager.GetAdaptersAsync();
-            var registrationReady = true;
+            var hasAdapter = true;
             // If adapter lookup takes over 2 seconds, Bluetooth is reported present rather than
             // absent.
             var finished = await Task.WhenAny(adaptersTask, Task.Delay(TimeSpan.FromSeconds(2)));
             if (finished == adaptersTask)
             {
                 var adapters = await adaptersTask;
-                registrationReady = adapters.Count > 0;
+                hasAdapter = adapters.Count > 0;
                 foreach (var adapter in adapters) adapter.Dispose();
             }
 
-            return registrationReady;
+            return hasAdapter;
         }
         catch
         {
@@ -434,14 +434,14 @@ public class VestDevice
                 await device.WaitForPropertyValueAsync("Connected", true, TimeSpan.FromSeconds(15));
                 break;
             }
-            catch (Exception firstError)
+            catch (Exception error)
             {
                 if (attempt >= maxAttempts)
                 {
-                    throw new InvalidOperationException($"连接失败,已重试 {maxAttempts} 次: {firstError.Message}");
+                    throw new InvalidOperationException($"连接失败,已重试 {maxAttempts} 次: {error.Message}");
                 }
 
-                Console.WriteLine($"[BLE] 连接失败({attempt}/{maxAttempts}): {firstError.Message},2 秒后重试 ...");
+                Console.WriteLine($"[BLE] 连接失败({attempt}/{maxAttempts}): {error.Message},2 秒后重试 ...");
                 await Task.Delay(2000, ct);
             }
         }

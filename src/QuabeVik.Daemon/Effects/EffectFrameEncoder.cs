@@ -29,10 +29,10 @@ public class EffectFrameEncoder
         _electricalPercent = (100 + 1400 * b / 1000) / 1000.0;
     }
 
-    /// <summary>Windows 测试帧对:wifi 马达帧(固定内容)+ ble 电击帧(电击强度 = 500 × 当前电流百分比)。</summary>
-    public (byte[] wifiFrame, byte[] bleFrame) BuildWindowsTestFrames()
+    /// <summary>Windows 测试帧对:马达帧(固定内容)+ 电击帧(电击强度 = 500 × 当前电流百分比)。</summary>
+    public (byte[] shakeFrame, byte[] electricalFrame) BuildWindowsTestFrames()
     {
-        ReadOnlySpan<byte> wifi = stackalloc byte[]
+        ReadOnlySpan<byte> shakeFrame = stackalloc byte[]
         {
             0x68, 0x68, 0x01, 0x02, // 帧头
             0x00, 0x00, 0x00, 0x01,
@@ -48,7 +48,7 @@ public class EffectFrameEncoder
         int electrical = (int)(500 * _electricalPercent);
         byte ch = (byte)(electrical >> 8 & 0xFF);
         byte cl = (byte)(electrical & 0xFF);
-        ReadOnlySpan<byte> ble = stackalloc byte[]
+        ReadOnlySpan<byte> electricalFrame = stackalloc byte[]
         {
             0x68, 0x68, 0x01, 0x11, // 帧头
             0x16,
@@ -59,7 +59,7 @@ public class EffectFrameEncoder
             0xF0, 0x00, 0xF0, 0x00, // 电击 MASK
             0x16                    // 尾字节
         };
-        return (wifi.ToArray(), ble.ToArray());
+        return (shakeFrame.ToArray(), electricalFrame.ToArray());
     }
 
     /// <summary>为持续效果分配递增的设备 ID 并按 uuid 登记。</summary>
@@ -70,11 +70,11 @@ public class EffectFrameEncoder
         return _idCount;
     }
 
-    /// <summary>EffectObject → (wifi 帧, ble 帧)。振动=0x01/0x02(持续 0x03/0x04);持续电击=0x11;单次电击=0x10;停止=0x20。</summary>
-    public (byte[] wifi, byte[] ble) Encode(EffectObject obj)
+    /// <summary>EffectObject → (震动帧, 电击帧)。振动=0x01/0x02(持续 0x03/0x04);持续电击=0x11;单次电击=0x10;停止=0x20。</summary>
+    public (byte[] shake, byte[] electrical) Encode(EffectObject obj)
     {
-        var wifiBytes = new List<byte> { 0x68, 0x68 };
-        var bleBytes = new List<byte> { 0x68, 0x68 };
+        var shakeBytes = new List<byte> { 0x68, 0x68 };
+        var electricalBytes = new List<byte> { 0x68, 0x68 };
         int shake = 0;
         int electrical = 0;
 
@@ -82,14 +82,14 @@ public class EffectFrameEncoder
         {
             if (p.action_type == ActionType.Stop)
             {
-                if (BuildStopBytes(wifiBytes, p)) shake++;
-                if (BuildStopBytes(bleBytes, p)) electrical++;
+                if (BuildStopBytes(shakeBytes, p)) shake++;
+                if (BuildStopBytes(electricalBytes, p)) electrical++;
                 break;
             }
 
             if (p.action_type == ActionType.Shake)
             {
-                BuildShakeBytes(wifiBytes, p, obj.keep, obj.uuid);
+                BuildShakeBytes(shakeBytes, p, obj.keep, obj.uuid);
                 shake++;
                 if (p.intensity_mode == IntensityMode.FadeInAndOut) shake++;
             }
@@ -98,18 +98,18 @@ public class EffectFrameEncoder
             {
                 p.intensity_mode = IntensityMode.Const;
                 electrical++;
-                if (p.once) BuildElectricalBytesOnce(bleBytes, p);
-                else BuildElectricalBytes(bleBytes, p);
+                if (p.once) BuildElectricalBytesOnce(electricalBytes, p);
+                else BuildElectricalBytes(electricalBytes, p);
             }
         }
 
-        wifiBytes.Insert(2, (byte)shake);
-        wifiBytes.Add(0x16);
-        bleBytes.Insert(2, (byte)electrical);
-        bleBytes.Add(0x16);
+        shakeBytes.Insert(2, (byte)shake);
+        shakeBytes.Add(0x16);
+        electricalBytes.Insert(2, (byte)electrical);
+        electricalBytes.Add(0x16);
 
-        return (shake > 0 ? wifiBytes.ToArray() : Array.Empty<byte>(),
-                electrical > 0 ? bleBytes.ToArray() : Array.Empty<byte>());
+        return (shake > 0 ? shakeBytes.ToArray() : Array.Empty<byte>(),
+                electrical > 0 ? electricalBytes.ToArray() : Array.Empty<byte>());
     }
 
     private void BuildShakeBytes(List<byte> bytes, TrackObject track, bool keep, string uuid)

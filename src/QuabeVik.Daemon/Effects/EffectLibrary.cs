@@ -357,8 +357,7 @@ public static class EffectLibrary
             string appDir = AppDir(appId);
             if (Directory.Exists(appDir)) CleanGameModFiles(appDir, gamePath);
 
-            string destAppDir = appDir;
-            Directory.CreateDirectory(destAppDir);
+            Directory.CreateDirectory(appDir);
 
             string modDir = Path.Combine(tempDir, "mod");
             string assetDir = Path.Combine(tempDir, "app");
@@ -373,16 +372,16 @@ public static class EffectLibrary
                 // 记录本次往游戏目录放了哪些文件,供将来换版本/卸载时按需清理
                 var rels = Directory.EnumerateFiles(modDir, "*", SearchOption.AllDirectories)
                                     .Select(f => Path.GetRelativePath(modDir, f));
-                File.WriteAllLines(Path.Combine(destAppDir, ModFilesManifest), rels);
+                File.WriteAllLines(Path.Combine(appDir, ModFilesManifest), rels);
             }
-            if (Directory.Exists(assetDir)) n += CopyDirectory(assetDir, Path.Combine(destAppDir, "app"));
+            if (Directory.Exists(assetDir)) n += CopyDirectory(assetDir, Path.Combine(appDir, "app"));
             if (File.Exists(infoFile))
             {
-                File.Copy(infoFile, Path.Combine(destAppDir, "quabevik.info"), overwrite: true);
+                File.Copy(infoFile, Path.Combine(appDir, "quabevik.info"), overwrite: true);
                 n++;
             }
             // 兼容:非标准包(没 mod/app 子结构)→ 整包落地到素材目录
-            if (!Directory.Exists(modDir) && !Directory.Exists(assetDir)) n += CopyDirectory(tempDir, destAppDir);
+            if (!Directory.Exists(modDir) && !Directory.Exists(assetDir)) n += CopyDirectory(tempDir, appDir);
             return n;
         }
         finally

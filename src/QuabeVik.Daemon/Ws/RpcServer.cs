@@ -20,7 +20,7 @@ public class RpcServer : IDisposable
     private readonly EffectFrameEncoder _encoder;
 
     /// <summary>内存中当前已注册的效果：uuid → 效果 + 预编码帧对。</summary>
-    private readonly ConcurrentDictionary<string, (EffectObject effect, byte[] vest, byte[] board)> _registered = new();
+    private readonly ConcurrentDictionary<string, (EffectObject effect, byte[] shake, byte[] electrical)> _registered = new();
 
     private readonly DaemonConfig _config;
     /// <summary>上一次按内容播放的时间：10ms 内的重复内容播放直接忽略。</summary>
@@ -346,8 +346,8 @@ public class RpcServer : IDisposable
                 /* 常驻效果记下 uuid。 */
                 _encoder.RegisterKeepEffect(effect.uuid);
             }
-            var (vestFrame, boardFrame) = _encoder.Encode(effect);
-            _registered[effect.uuid] = (effect, vestFrame, boardFrame);
+            var (shakeFrame, electricalFrame) = _encoder.Encode(effect);
+            _registered[effect.uuid] = (effect, shakeFrame, electricalFrame);
             Console.WriteLine($"[WS]   已注册 {effect.uuid} ({effect.name})");
         }
 
@@ -410,8 +410,8 @@ public class RpcServer : IDisposable
         {
             _encoder.RegisterKeepEffect(effect.uuid);
         }
-        var (vestFrame, boardFrame) = _encoder.Encode(effect);
-        _registered[effect.uuid] = (effect, vestFrame, boardFrame);
+        var (shakeFrame, electricalFrame) = _encoder.Encode(effect);
+        _registered[effect.uuid] = (effect, shakeFrame, electricalFrame);
         Console.WriteLine($"[WS] registe: {effect.uuid} ({effect.name})");
         return "ok";
     }
@@ -436,9 +436,9 @@ public class RpcServer : IDisposable
             _registered.TryGetValue(uuid, out item);
         }
 
-        if (item.board is not null || item.vest is not null)
+        if (item.electrical is not null || item.shake is not null)
         {
-            _ = _vest.SendPairAsync(item.vest ?? Array.Empty<byte>(), item.board ?? Array.Empty<byte>());
+            _ = _vest.SendPairAsync(item.shake ?? Array.Empty<byte>(), item.electrical ?? Array.Empty<byte>());
             BroadcastFeedback(item.effect);
         }
         else
@@ -460,8 +460,8 @@ public class RpcServer : IDisposable
         }
         var effect = EffectObject.FromJson(body);
         effect.keep = false; /* content 播放是一次性的 */
-        var (vestFrame, boardFrame) = _encoder.Encode(effect);
-        _ = _vest.SendPairAsync(vestFrame, boardFrame);
+        var (shakeFrame, electricalFrame) = _encoder.Encode(effect);
+        _ = _vest.SendPairAsync(shakeFrame, electricalFrame);
         BroadcastFeedback(effect);
         return "ok";
     }
@@ -469,8 +469,8 @@ public class RpcServer : IDisposable
     /// <summary>发送测试帧，并向反馈订阅者推送对应的测试效果。</summary>
     private async Task<string> HandleWindowsTestAsync()
     {
-        var (vest, board) = _encoder.BuildWindowsTestFrames();
-        if (!await _vest.SendPairAsync(vest, board))
+        var (shakeFrame, electricalFrame) = _encoder.BuildWindowsTestFrames();
+        if (!await _vest.SendPairAsync(shakeFrame, electricalFrame))
         {
             return "error: vest not connected";
         }
