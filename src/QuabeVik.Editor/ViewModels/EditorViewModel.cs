@@ -316,7 +316,7 @@ public partial class EditorViewModel : ObservableObject
             // TickCount64 is monotonic, so changes to the wall clock do not affect elapsed time.
             var elapsed = (int)(Environment.TickCount64 - _playStartTick);
             if (elapsed >= _playDuration) { IsPlaying = false; PlayheadX = 0; _playTimer?.Stop(); return; }
-            PlayheadX = elapsed * 0.4; // 每 1ms ≈ 0.4px,与时间轴定标一致
+            PlayheadX = elapsed * TrackRow.PxPerMs; // 每 1ms ≈ 0.4px,与时间轴定标一致
         });
         _playTimer.Start();
     }
@@ -416,11 +416,11 @@ public partial class EditorViewModel : ObservableObject
         var maxEnd = Tracks.Count > 0 ? Tracks.Max(t => t.EndTime) : 0;
         // With 0.4 px per ms and a 220 px margin, a 3000 ms track gives 1200 + 220 = 1420 px.
         // Anything under 1100 px is raised to 1100.
-        TimelineWidth = Math.Max(1100, maxEnd * 0.4 + 220);
+        TimelineWidth = Math.Max(1100, maxEnd * TrackRow.PxPerMs + 220);
         Ticks.Clear();
         // Ticks are placed every 500 ms, up to at least 500 ms past the end. With no tracks, there
         // are ticks at 0 and 500.
         for (int ms = 0; ms <= maxEnd + 500; ms += 500)
-            Ticks.Add(new TickMark(ms * 0.4, $"{ms}"));
+            Ticks.Add(new TickMark(ms * TrackRow.PxPerMs, $"{ms}"));
     }
 }

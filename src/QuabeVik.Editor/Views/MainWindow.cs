@@ -254,7 +254,7 @@ public partial class MainWindow : Window
         var dx = e.GetPosition(LanesScroll).X - _dragStartX;
         // The divisor 0.4 treats each pixel of drag as 2.5 units of track time; for example a 10
         // px drag gives round(10 / 0.4) = 25.
-        var delta = (int)Math.Round(dx / 0.4);
+        var delta = (int)Math.Round(dx / TrackRow.PxPerMs);
         switch (_dragMode)
         {
             case DragMode.Move:
