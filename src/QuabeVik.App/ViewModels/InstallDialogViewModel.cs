@@ -50,7 +50,7 @@ public partial class InstallDialogViewModel : ObservableObject
 
     public event Action? CloseRequested;
 
-    /// <summary>指引块集合 — GuideDialog.axaml 的 ItemsControl 数据源。</summary>
+    /// <summary>指引块集合 — InstallDialog.axaml 的 ItemsControl 数据源。</summary>
     public ObservableCollection<GuideItemVm> GuideItems { get; } = new();
 
     public InstallDialogViewModel(MainViewModel owner, GameCardItem card)
@@ -196,7 +196,7 @@ public partial class InstallDialogViewModel : ObservableObject
 }
 
 /// <summary>
-/// 指引项 ViewModel — GuideDialog.axaml 的 ItemsControl 数据源。
+/// 指引项 ViewModel — InstallDialog.axaml 的 ItemsControl 数据源。
 /// Image 异步加载完成后通知 UI 刷新。
 /// </summary>
 public partial class GuideItemVm : ObservableObject

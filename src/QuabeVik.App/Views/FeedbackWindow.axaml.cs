@@ -6,7 +6,7 @@ using QuabeVik.App.ViewModels;
 
 namespace QuabeVik.App.Views;
 
-/// <summary>体感反馈预览窗口：透明、无边框、置顶。初版为马甲示意区。</summary>
+/// <summary>体感反馈预览窗口：透明、无边框、置顶。</summary>
 public partial class FeedbackWindow : Window
 {
     private readonly VestPreviewViewModel _vm = new();
