@@ -1,7 +1,7 @@
 // What FlatSharp's generator adds to each table: the static Serializer and the constructors that the
 // clone helpers call. The copy constructors copy every field through those helpers.
 using FlatSharp;
-using Helpers = FlatSharp.Compiler.Generated.CloneHelpers_3aa7e6f5d2ed4d069f609b7b3bf1b42d;
+using Helpers = FlatSharp.Compiler.Generated.CloneHelpers;
 
 namespace IxreZa;
 

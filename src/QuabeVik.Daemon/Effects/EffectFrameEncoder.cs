@@ -22,11 +22,11 @@ public class EffectFrameEncoder
         (2, 0x0800), (2, 0x0040), (3, 0x0800), (3, 0x0040)
     };
 
-    /// <summary>电流档位 b → 百分比 = (100+1400*b/1000)/1000(整数除法)。
+    /// <summary>电流档位 slider → 百分比 = (100+1400*slider/1000)/1000(整数除法)。
     /// 档位 0 为 10%,档位越高百分比越大,但增幅很小,用来压低电流上限。</summary>
-    public void ModifyElectricalPercent(int b)
+    public void ModifyElectricalPercent(int slider)
     {
-        _electricalPercent = (100 + 1400 * b / 1000) / 1000.0;
+        _electricalPercent = (100 + 1400 * slider / 1000) / 1000.0;
     }
 
     /// <summary>Windows 测试帧对:马达帧(固定内容)+ 电击帧(电击强度 = 500 × 当前电流百分比)。</summary>
@@ -78,28 +78,28 @@ public class EffectFrameEncoder
         int shake = 0;
         int electrical = 0;
 
-        foreach (var p in obj.trackList)
+        foreach (var track in obj.trackList)
         {
-            if (p.action_type == ActionType.Stop)
+            if (track.action_type == ActionType.Stop)
             {
-                if (BuildStopBytes(shakeBytes, p)) shake++;
-                if (BuildStopBytes(electricalBytes, p)) electrical++;
+                if (BuildStopBytes(shakeBytes, track)) shake++;
+                if (BuildStopBytes(electricalBytes, track)) electrical++;
                 break;
             }
 
-            if (p.action_type == ActionType.Shake)
+            if (track.action_type == ActionType.Shake)
             {
-                BuildShakeBytes(shakeBytes, p, obj.keep, obj.uuid);
+                BuildShakeBytes(shakeBytes, track, obj.keep, obj.uuid);
                 shake++;
-                if (p.intensity_mode == IntensityMode.FadeInAndOut) shake++;
+                if (track.intensity_mode == IntensityMode.FadeInAndOut) shake++;
             }
 
-            if (p.action_type == ActionType.Electrical)
+            if (track.action_type == ActionType.Electrical)
             {
-                p.intensity_mode = IntensityMode.Const;
+                track.intensity_mode = IntensityMode.Const;
                 electrical++;
-                if (p.once) BuildElectricalBytesOnce(electricalBytes, p);
-                else BuildElectricalBytes(electricalBytes, p);
+                if (track.once) BuildElectricalBytesOnce(electricalBytes, track);
+                else BuildElectricalBytes(electricalBytes, track);
             }
         }
 
@@ -114,21 +114,21 @@ public class EffectFrameEncoder
 
     private void BuildShakeBytes(List<byte> bytes, TrackObject track, bool keep, string uuid)
     {
-        var tempBytes = new List<byte>();
+        var fadeOutBytes = new List<byte>();
 
         byte eventFlag = track.intensity_mode == IntensityMode.Const
             ? (byte)(keep ? 0x03 : 0x01)
             : (byte)(keep ? 0x04 : 0x02);
         // 持续效果使用登记时分配的 ID(停止命令按它停),其余使用当前 ID
-        byte idOnce = (byte)(keep ? _registeredEffectIds.GetValueOrDefault(uuid) : _idCount);
+        byte effectId = (byte)(keep ? _registeredEffectIds.GetValueOrDefault(uuid) : _idCount);
 
         bytes.Add(eventFlag);
-        bytes.Add(idOnce);
+        bytes.Add(effectId);
 
         if (track.intensity_mode == IntensityMode.FadeInAndOut)
         {
-            tempBytes.Add(eventFlag);
-            tempBytes.Add(idOnce);
+            fadeOutBytes.Add(eventFlag);
+            fadeOutBytes.Add(effectId);
         }
 
         if (track.intensity_mode == IntensityMode.FadeInAndOut)
@@ -136,8 +136,8 @@ public class EffectFrameEncoder
             int middleTime = (track.end_time + track.start_time) / 2;
             AddBigEndian(bytes, track.start_time);
             AddBigEndian(bytes, middleTime);
-            AddBigEndian(tempBytes, middleTime);
-            AddBigEndian(tempBytes, track.end_time);
+            AddBigEndian(fadeOutBytes, middleTime);
+            AddBigEndian(fadeOutBytes, track.end_time);
         }
         else
         {
@@ -160,8 +160,8 @@ public class EffectFrameEncoder
             case IntensityMode.FadeInAndOut:
                 bytes.Add(startIntensity);
                 bytes.Add(endIntensity);
-                tempBytes.Add(endIntensity);
-                tempBytes.Add(startIntensity);
+                fadeOutBytes.Add(endIntensity);
+                fadeOutBytes.Add(startIntensity);
                 break;
         }
 
@@ -189,16 +189,16 @@ public class EffectFrameEncoder
             }
         }
 
-        foreach (ushort outData in new[] { cmd1, cmd2, cmd3, cmd4 })
+        foreach (ushort mask in new[] { cmd1, cmd2, cmd3, cmd4 })
         {
-            bytes.Add((byte)(outData >> 8 & 0xFF));
-            bytes.Add((byte)(outData & 0xFF));
-            tempBytes.Add((byte)(outData >> 8 & 0xFF));
-            tempBytes.Add((byte)(outData & 0xFF));
+            bytes.Add((byte)(mask >> 8 & 0xFF));
+            bytes.Add((byte)(mask & 0xFF));
+            fadeOutBytes.Add((byte)(mask >> 8 & 0xFF));
+            fadeOutBytes.Add((byte)(mask & 0xFF));
         }
 
         if (track.intensity_mode == IntensityMode.FadeInAndOut)
-            bytes.AddRange(tempBytes);
+            bytes.AddRange(fadeOutBytes);
     }
 
     private void BuildElectricalBytes(List<byte> bytes, TrackObject track)
@@ -242,15 +242,15 @@ public class EffectFrameEncoder
 
     private static void AddElectricalMask(List<byte> bytes, TrackObject track)
     {
-        byte eleData1 = 0, eleData2 = 0;
+        byte frontMask = 0, backMask = 0;
         foreach (int indexNum in track.index)
         {
-            if (indexNum < 100) eleData1 = 0xF0;
-            else eleData2 = 0xF0;
+            if (indexNum < 100) frontMask = 0xF0;
+            else backMask = 0xF0;
         }
-        bytes.Add(eleData1);
+        bytes.Add(frontMask);
         bytes.Add(0x00);
-        bytes.Add(eleData2);
+        bytes.Add(backMask);
         bytes.Add(0x00);
     }
 

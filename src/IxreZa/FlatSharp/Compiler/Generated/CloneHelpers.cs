@@ -9,7 +9,7 @@ namespace FlatSharp.Compiler.Generated
     /// Each overload gives an independent copy of one record or list type, so editing the copy
     /// leaves the source unchanged.
     /// </summary>
-    internal static class CloneHelpers_3aa7e6f5d2ed4d069f609b7b3bf1b42d
+    internal static class CloneHelpers
     {
 		/// <summary>
 		/// Enums and other value types are copied on return, so returning the argument already
