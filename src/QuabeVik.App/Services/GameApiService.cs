@@ -53,13 +53,13 @@ namespace QuabeVik.App.Services
             try
             {
                 // 1. 版本快照 uuid
-                var vraw = await _http.GetStringAsync(ApiHost + "version");
-                var uuid = JObject.Parse(vraw)["data"]?.Value<string>("uuid");
+                var versionJson = await _http.GetStringAsync(ApiHost + "version");
+                var uuid = JObject.Parse(versionJson)["data"]?.Value<string>("uuid");
                 if (string.IsNullOrEmpty(uuid)) throw new InvalidOperationException("version 接口无 uuid");
 
                 // 2. 游戏列表
-                var lraw = await _http.GetStringAsync(ApiHost + "gamelist/" + uuid);
-                var arr = JObject.Parse(lraw)["data"]?["list"] as JArray ?? new JArray();
+                var listJson = await _http.GetStringAsync(ApiHost + "gamelist/" + uuid);
+                var arr = JObject.Parse(listJson)["data"]?["list"] as JArray ?? new JArray();
                 var list = (from JObject j in arr.OfType<JObject>()
                             select new GameInfo(
                                 j.Value<int>("appid"), j.Value<string>("name") ?? "?",
@@ -107,8 +107,8 @@ namespace QuabeVik.App.Services
         {
             try
             {
-                var idx = await _http.GetStringAsync($"{ModListBase}/steam_{appId}/index.json");
-                var mods = JObject.Parse(idx)["mods"] as JArray;
+                var indexJson = await _http.GetStringAsync($"{ModListBase}/steam_{appId}/index.json");
+                var mods = JObject.Parse(indexJson)["mods"] as JArray;
                 var file = mods?.OfType<JObject>().FirstOrDefault()?.Value<string>("file");
                 if (string.IsNullOrEmpty(file)) return null;
                 var info = await _http.GetStringAsync($"{ModListBase}/steam_{appId}/{file}");

@@ -104,18 +104,18 @@ public partial class VestPreviewViewModel : ObservableObject
     private void OnTick(object? sender, EventArgs e)
     {
         var now = Environment.TickCount64;
-        var levels = new double[20];
-        var bLevels = new double[20];
+        var frontLevels = new double[20];
+        var backLevels = new double[20];
         double frontE = 0, backE = 0;
         lock (_lock)
         {
             // Finished effects are removed before evaluation, so an effect never shows once its
             // elapsed time reaches Duration.
-            _active.RemoveAll(p => now - p.StartTick >= p.Duration);
-            foreach (var p in _active)
+            _active.RemoveAll(effect => now - effect.StartTick >= effect.Duration);
+            foreach (var effect in _active)
             {
-                int t = (int)(now - p.StartTick);
-                foreach (var track in p.Tracks)
+                int t = (int)(now - effect.StartTick);
+                foreach (var track in effect.Tracks)
                 {
                     // Start is inclusive and End is exclusive, so a track with End <= Start never
                     // shows.
@@ -130,16 +130,16 @@ public partial class VestPreviewViewModel : ObservableObject
                             // they are not summed.
                             if (i < 100) frontE = Math.Max(frontE, lvl); else backE = Math.Max(backE, lvl);
                         }
-                        else if (i is >= 0 and < 20) levels[i] = Math.Max(levels[i], lvl);
-                        else if (i is >= 100 and < 120) bLevels[i - 100] = Math.Max(bLevels[i - 100], lvl);
+                        else if (i is >= 0 and < 20) frontLevels[i] = Math.Max(frontLevels[i], lvl);
+                        else if (i is >= 100 and < 120) backLevels[i - 100] = Math.Max(backLevels[i - 100], lvl);
                     }
                 }
             }
         }
         for (int i = 0; i < 20; i++)
         {
-            FrontDots[i].Level = levels[i];
-            BackDots[i].Level = bLevels[i];
+            FrontDots[i].Level = frontLevels[i];
+            BackDots[i].Level = backLevels[i];
         }
         _elecFrontA.Level = _elecFrontB.Level = frontE;
         _elecBackA.Level = _elecBackB.Level = backE;
